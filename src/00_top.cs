@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Drawing2D = System.Drawing.Drawing2D;
+
+namespace MivaBex {
+    // Client launch counting is by the real game processes, not by the launcher's own records.
+    // The pending reservation covers the window in which a process has been asked to start but
+    // does not exist in the snapshot yet — without it two rapid launches would each see a count
+    // one too low and both pass the limit. Reservations the process never materialised for lapse
+    // after a minute; a rise in the running count consumes the same number of reservations.
+    public sealed class ClientLaunchSlots {
+        /// <summary>
+        /// Counts both running clients and pending reservations against this limit.
+        /// </summary>
+        public const int Limit = 5;
+        private sealed class Pending { public Guid Id; public DateTime Created; }
+        private readonly List<Pending> pending = new List<Pending>();
+        /// <summary>
+        /// -1 marks "no snapshot yet", so the first Refresh consumes no reservations, since there
+        /// is no earlier count to compare with.
+        /// </summary>
+        private int observed = -1;
+        /// <summary>
+        /// Returns running plus still-pending reservations. Example: observed 2, now running 4,
+        /// three pending leaves one pending (oldest removed first) and returns 5.
+        /// </summary>
+        public int Refresh(int running, DateTime utcNow) {
+            running = Math.Max(0, running);
+            if (observed >= 0) {
+                // A falling count consumes nothing. Only a rise is credited to reservations.
+                int consumed = Math.Max(0, running - observed);
+                while (consumed-- > 0 && pending.Count > 0) pending.RemoveAt(0);
+            }
+            observed = running;
+            // Lapses reservations for processes that never appeared, so a failed start cannot hold
+            // a slot for more than a minute.
+            pending.RemoveAll(p => utcNow - p.Created > TimeSpan.FromSeconds(60));
+            return running + pending.Count;
+        }
+        public bool TryReserve(int running, DateTime utcNow, out Guid reservation) {
+            reservation = Guid.Empty;
+            // Refresh runs before the check, so a just-started process is not counted twice.
+            // Example: 3 running with 1 pending gives 4, which is under 5, so a reservation is
+            // made and the total becomes 5.
+            if (Refresh(running, utcNow) >= Limit) return false;
+            reservation = Guid.NewGuid();
+            pending.Add(new Pending { Id = reservation, Created = utcNow });
+            return true;
+        }
+        /// <summary>
+        /// An unknown or already consumed id matches nothing and changes nothing.
+        /// </summary>
+        public void Cancel(Guid reservation) { pending.RemoveAll(p => p.Id == reservation); }
+    }
+
+    // Crash-loop guard. Every start of the current version that has not been marked healthy
+    // raises a counter in a state file under LocalAppData; after MaxFailedStarts failed starts the
+    // last known good copy of the launcher is started instead. MarkHealthy resets the counter and
+    // promotes the running file as the new rollback target.
+    internal static class BootGuard {
+        public const int MaxFailedStarts = 2;
+        static string Dir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MuBeyond", "bootguard"); } }
+        static string StateFile { get { return Path.Combine(Dir, "state.txt"); } }
+        static string GoodExe { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MuBeyondLauncher.lastgood.exe"); } }
+        static string GoodVersionFile { get { return GoodExe + ".version"; } }
+        static string Current { get { return Assembly.GetExecutingAssembly().GetName().Version.ToString(); } }
+        static string Self { get { return Assembly.GetExecutingAssembly().Location; } }
+        static bool IsRollbackCopy { get { return string.Equals(Path.GetFullPath(Self), Path.GetFullPath(GoodExe), StringComparison.OrdinalIgnoreCase); } }
+
+        public static bool TryRollback() {
+            try {
+                // The rollback copy never counts its own starts, so it cannot roll back to itself
+                // in a loop.
+                if (IsRollbackCopy) return false;
+                Directory.CreateDirectory(Dir);
+                string version = "";
+                int failures = 0;
+                if (File.Exists(StateFile)) {
+                    string[] parts = File.ReadAllText(StateFile).Split('|');
+                    // A malformed state file leaves the version empty and the count at 0, which
+                    // the version check below then resets.
+                    if (parts.Length == 2) { version = parts[0]; int.TryParse(parts[1], out failures); }
+                }
+                // Failures recorded for another version do not carry over to this one.
+                if (version != Current) failures = 0;
+                string good = File.Exists(GoodVersionFile) ? File.ReadAllText(GoodVersionFile).Trim() : "";
+                // Rolls back only to a different version. If the good copy is this same build,
+                // starting it would not help. Example: the first start writes 1, the second writes
+                // 2, and the third sees 2 and rolls back.
+                if (failures >= MaxFailedStarts && File.Exists(GoodExe) && good.Length > 0 && good != Current) {
+                    var psi = new ProcessStartInfo(GoodExe, "--rollback-from " + Current) { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
+                    // These variables tell the started copy it is a rollback child and where the
+                    // install directory is.
+                    psi.EnvironmentVariables["MU_BEYOND_UPDATE_CHILD"] = "1";
+                    psi.EnvironmentVariables["MU_BEYOND_ROLLBACK"] = "1";
+                    psi.EnvironmentVariables["MU_BEYOND_BASEDIR"] = AppDomain.CurrentDomain.BaseDirectory;
+                    Process.Start(psi);
+                    return true;
+                }
+                // The counter is raised before the launcher has proved itself. Only MarkHealthy
+                // brings it back to 0.
+                File.WriteAllText(StateFile, Current + "|" + (failures + 1));
+            } catch { }
+            return false;
+        }
+        public static void MarkHealthy() {
+            try {
+                if (IsRollbackCopy) return;
+                Directory.CreateDirectory(Dir);
+                // Resetting to 0 keeps the version, so a later failing start of the same build
+                // counts from zero.
+                File.WriteAllText(StateFile, Current + "|0");
+                string good = File.Exists(GoodVersionFile) ? File.ReadAllText(GoodVersionFile).Trim() : "";
+                if (good != Current) {
+                    // Copying to a temp file first means GoodExe is only ever replaced by a
+                    // complete copy.
+                    string tmp = GoodExe + ".tmp";
+                    File.Copy(Self, tmp, true);
+                    if (File.Exists(GoodExe)) File.Delete(GoodExe);
+                    File.Move(tmp, GoodExe);
+                    // The version file is written last, so it names a copy that is already in
+                    // place.
+                    File.WriteAllText(GoodVersionFile, Current);
+                }
+            } catch { }
+        }
+    }
+
+    // An in-tab navigation strip painted with the btn-plate art and Cinzel type; the active tab
+    // carries the red-glow underline.
+    public sealed class InfernalTab : Button {
+        static readonly Stopwatch clock = Stopwatch.StartNew();
+        public bool Selected;
+        bool hover, pressed;
+        float blend;
+        double lastStep;
+        public InfernalTab() {
+            FlatStyle = FlatStyle.Flat;
+            FlatAppearance.BorderSize = 0;
+            BackColor = Color.FromArgb(0x10, 0x06, 0x07);
+            ForeColor = Color.FromArgb(0xc4, 0xa6, 0x9b);
+            Cursor = Cursors.Hand;
+            TabStop = false;
+            SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            Font = InfernalFonts.Cinzel(9.5f);
+        }
+        // Advances the hover ease; reports whether a repaint is still needed.
+        public bool Step() {
+            double now = clock.Elapsed.TotalSeconds;
+            // The clamp to 0.1 s stops a long gap between calls from jumping the blend straight to
+            // its target.
+            double dt = Math.Max(0.0, Math.Min(0.1, now - lastStep));
+            lastStep = now;
+            float target = hover ? 1f : 0f;
+            // Exponential ease at a rate of 8 per second. With dt 0.1, about 55% of the remaining
+            // distance is covered.
+            float v = blend + (target - blend) * (float)(1.0 - Math.Exp(-8.0 * dt));
+            // Snaps the last 2% so the ease ends and Step can report that it has settled.
+            if (Math.Abs(v - target) < 0.02f) v = target;
+            bool changed = v != blend;
+            blend = v;
+            // A selected tab keeps asking for repaints so the underline sweep stays animated.
+            return changed || Selected;
+        }
+        protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }
+        protected override void OnMouseLeave(EventArgs e) { hover = false; pressed = false; Invalidate(); base.OnMouseLeave(e); }
+        protected override void OnMouseDown(MouseEventArgs e) { if (e.Button == MouseButtons.Left) pressed = true; Invalidate(); base.OnMouseDown(e); }
+        protected override void OnMouseUp(MouseEventArgs e) { pressed = false; Invalidate(); base.OnMouseUp(e); }
+        protected override void OnPaintBackground(PaintEventArgs e) { /* painted in OnPaint */ }
+        protected override void OnPaint(PaintEventArgs e) {
+            Graphics g = e.Graphics;
+            if (InfernalButtonPainter.BackFill == null || !InfernalButtonPainter.BackFill(this, g)) g.Clear(BackColor);
+            g.SmoothingMode = Drawing2D.SmoothingMode.AntiAlias;
+            // Scale factor relative to 96 DPI, never below 1.
+            float dpi = Math.Max(1f, g.DpiX / 96f);
+            double t = clock.Elapsed.TotalSeconds;
+            int dy = pressed ? (int)(2 * dpi) : 0;
+            // Leaves 3*dpi at the bottom for the underline. A pressed tab shifts down 2*dpi.
+            Rectangle r = new Rectangle(0, dy, Width, Height - (int)(3 * dpi));
+
+            Bitmap plate = InfernalArt.Get("btn-plate");
+            if (plate != null) {
+                // Plate slice insets follow the height but keep minimums of 3 and 6 pixels on
+                // short tabs.
+                int top = Math.Max(3, (int)(r.Height * 0.30f));
+                int bottom = Math.Max(6, (int)(r.Height * 0.62f));
+                InfernalArt.Draw9(g, plate, r, 130, 250, top, bottom, Selected ? InfernalArt.PlateActive : InfernalArt.PlateNormal);
+                if (!Selected && blend > 0f) {
+                    using (ImageAttributes ia = InfernalArt.PlateHoverAlpha(blend))
+                        InfernalArt.Draw9(g, plate, r, 130, 250, top, bottom, ia);
+                }
+                // Edge outline drawn over the plate on hover or selection.
+                if (blend > 0f || Selected)
+                    using (Pen pen = new Pen(Color.FromArgb((int)(70 * Math.Max(blend, Selected ? 0.8f : 0f)), 0xff, 0x2a, 0x3a), 3f * dpi))
+                        g.DrawRectangle(pen, r.Left + r.Height / 2, r.Top + 2, r.Width - r.Height, r.Height - 4);
+            }
+            // The text is inset by half the height on each side, matching the outline's inset.
+            Rectangle textRect = new Rectangle(r.Left + r.Height / 2, r.Top, r.Width - r.Height, r.Height);
+            // A black copy one pixel lower is drawn first to act as a shadow.
+            TextRenderer.DrawText(g, Text, Font, new Rectangle(textRect.X, textRect.Y + 1, textRect.Width, textRect.Height), Color.Black,
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+            Color fg = Selected ? Color.White : Color.FromArgb(0xff, 0xef, 0xd8);
+            TextRenderer.DrawText(g, Text, Font, textRect, fg,
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+
+            // Active underline: red glow with a sweeping pale catch-light, pinned to the tab edge.
+            if (Selected) {
+                int uy = r.Bottom - (int)(5 * dpi);
+                // The underline starts half the height plus 6*dpi from each edge, and its width is
+                // at least 2.
+                int us = r.Height / 2 + (int)(6 * dpi);
+                Rectangle ur = new Rectangle(us, uy, Math.Max(2, Width - us * 2), (int)Math.Max(2f, 2 * dpi));
+                using (Drawing2D.LinearGradientBrush lb = new Drawing2D.LinearGradientBrush(new Rectangle(ur.Left - 1, ur.Top, ur.Width + 2, ur.Height), Color.FromArgb(0, 0xff, 0x3d, 0x2e), Color.FromArgb(0, 0xff, 0x3d, 0x2e), 0f)) {
+                    Drawing2D.ColorBlend cb = new Drawing2D.ColorBlend(3);
+                    cb.Colors = new Color[] { Color.FromArgb(0, 0xff, 0x3d, 0x2e), Color.FromArgb(0xff, 0xff, 0x3a, 0x2e), Color.FromArgb(0, 0xff, 0x3d, 0x2e) };
+                    cb.Positions = new float[] { 0f, 0.5f, 1f };
+                    lb.InterpolationColors = cb;
+                    g.FillRectangle(lb, ur);
+                }
+                if (SystemInformation.UIEffectsEnabled) {
+                    // The catch-light crosses the underline once every 3.2 s. It enters at -20% of
+                    // the width and leaves at 120%, so it fades in and out off the ends.
+                    float p = (float)((t % 3.2) / 3.2);
+                    float sx = ur.Left - ur.Width * 0.2f + p * ur.Width * 1.4f;
+                    float hw = ur.Width * 0.18f;
+                    using (Drawing2D.LinearGradientBrush sweep = new Drawing2D.LinearGradientBrush(new RectangleF(sx - hw, ur.Top - 2, hw * 2, ur.Height + 4), Color.FromArgb(0, 0xff, 0xf0, 0xc8), Color.FromArgb(0, 0xff, 0xf0, 0xc8), 0f)) {
+                        Drawing2D.ColorBlend cb = new Drawing2D.ColorBlend(3);
+                        cb.Colors = new Color[] { Color.FromArgb(0, 0xff, 0xf0, 0xc8), Color.FromArgb(230, 0xff, 0xec, 0xbe), Color.FromArgb(0, 0xff, 0xf0, 0xc8) };
+                        cb.Positions = new float[] { 0f, 0.5f, 1f };
+                        sweep.InterpolationColors = cb;
+                        g.FillRectangle(sweep, sx - hw, ur.Top - 1, hw * 2, ur.Height + 2);
+                    }
+                }
+            }
+        }
+    }
+}

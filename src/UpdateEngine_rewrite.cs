@@ -1,0 +1,832 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace MivaBex
+{
+    public sealed partial class UpdateEngine
+    {
+        private partial struct dx : System.Runtime.CompilerServices.IAsyncStateMachine
+        {
+            void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
+            {
+                Entry entry;
+                bool runFinally;
+                SyncOutcome result;
+                try
+                {
+                    runFinally = true;
+                    switch (air)
+                    {
+                        case 0: goto L1;
+                        case 1: goto L3;
+                    }
+
+                    aja = new UpdateEngine.dv();
+                    aja.entries = entries;
+                    aja.force = force;
+                    aja.fullVerify = fullVerify;
+                    aja.aio = ait;
+                    aiu = new SyncOutcome();
+                    // Deferred paths and forced paths compare case-insensitively to match Windows
+                    // file names. The forced set is copied, so adding paths during repair leaves
+                    // the caller's set alone.
+                    aja.deferred = new Dictionary<string, PendingFile>(StringComparer.OrdinalIgnoreCase);
+                    aja.work = aja.entries;
+                    HashSet<string> seed = forced;
+                    if (seed == null)
+                    {
+                        seed = new HashSet<string>();
+                    }
+
+                    aiv = new HashSet<string>(seed, StringComparer.OrdinalIgnoreCase);
+                    aiy = null;
+                    aiz = new UpdateEngine.dw();
+                    aiz.aip = aja;
+                    aiz.round = 1;
+                    goto L9;
+                    L0:
+                    aiu.Rounds = aiz.round;
+                    System.Runtime.CompilerServices.TaskAwaiter<bool> roundAwaiter = ait.RunRound(aja.work, aja.force, aiv, aja.deferred, aiu).GetAwaiter();
+                    if (roundAwaiter.IsCompleted)
+                    {
+                        goto L2;
+                    }
+
+                    air = 0;
+                    ajb = roundAwaiter;
+                    ais.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<bool>, UpdateEngine.dx>(ref roundAwaiter, ref this);
+                    runFinally = false;
+                    return;
+                    L1:
+                    roundAwaiter = ajb;
+                    System.Runtime.CompilerServices.TaskAwaiter<bool> emptyRound;
+                    emptyRound = default(System.Runtime.CompilerServices.TaskAwaiter<bool>);
+                    ajb = emptyRound;
+                    air = -1;
+                    L2:
+                    bool roundResult = roundAwaiter.GetResult();
+                    roundAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter<bool>);
+                    bool finished = roundResult;
+                    aiw = finished;
+                    if (aiw)
+                    {
+                        result = aiu;
+                        goto L11;
+                    }
+
+                    if (aiy == null) aiy = new Func<List<Entry>>(aiz.aiq);
+                    System.Runtime.CompilerServices.TaskAwaiter<List<Entry>> checkAwaiter = Task.Run(aiy).GetAwaiter();
+                    if (checkAwaiter.IsCompleted)
+                    {
+                        goto L4;
+                    }
+
+                    air = 1;
+                    ajd = checkAwaiter;
+                    ais.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<List<Entry>>, UpdateEngine.dx>(ref checkAwaiter, ref this);
+                    runFinally = false;
+                    return;
+                    L3:
+                    checkAwaiter = ajd;
+                    System.Runtime.CompilerServices.TaskAwaiter<List<Entry>> emptyCheck;
+                    emptyCheck = default(System.Runtime.CompilerServices.TaskAwaiter<List<Entry>>);
+                    ajd = emptyCheck;
+                    air = -1;
+                    L4:
+                    List<Entry> checkResult = checkAwaiter.GetResult();
+                    checkAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter<List<Entry>>);
+                    List<Entry> mismatched = checkResult;
+                    aix = mismatched;
+                    // An empty verification result ends the loop successfully, and all deferred
+                    // files go into Pending.
+                    if (aix.Count == 0) goto L10;
+                    List<Entry>.Enumerator enumerator;
+                    // Once MaxRepairRounds is reached, files still mismatching are deferred
+                    // instead of repaired again. Files already deferred keep their first reason.
+                    if (!(aiz.round < UpdateEngine.MaxRepairRounds))
+                    {
+                        enumerator = aix.GetEnumerator();
+                        try
+                        {
+                            while (enumerator.MoveNext())
+                            {
+                                entry = enumerator.Current;
+                                if (!aja.deferred.ContainsKey(entry.Path)) aja.deferred[entry.Path] = ait.Pend(entry, "still changing after " + aiz.round + " repair rounds");
+                            }
+                        }
+                        finally
+                        {
+                            if (runFinally) enumerator.Dispose();
+                        }
+
+                        ait.Trace("H5 repair rounds exhausted; pending=" + aix.Count);
+                        goto L10;
+                    }
+
+                    UpdateEngine engine = ait;
+                    object[] parts = new object[6];
+                    parts[0] = "H5 post-install verification found ";
+                    parts[1] = aix.Count;
+                    parts[2] = " mismatching file(s); repair round ";
+                    parts[3] = (aiz.round + 1);
+                    parts[4] = ": ";
+                    object[] message = parts;
+                    int slot = 5;
+                    string separator = ", ";
+                    System.Collections.Generic.IEnumerable<Entry> sample = System.Linq.Enumerable.Take<Entry>(aix, 5);
+                    if (UpdateEngine.jr == null) UpdateEngine.jr = new Func<Entry, string>((Entry x) => x.Path);
+                    message[slot] = string.Join(separator, System.Linq.Enumerable.Select<Entry, string>(sample, UpdateEngine.jr));
+                    engine.Trace(string.Concat(parts));
+                    enumerator = aix.GetEnumerator();
+                    try
+                    {
+                        while (enumerator.MoveNext())
+                        {
+                            entry = enumerator.Current;
+                            // Each mismatching file loses its verified stamp and is forced, so the
+                            // next round rehashes it. The next round works only on these files and
+                            // without full force.
+                            ait.Verified.Remove(ait.Target(entry.Path));
+                            aiv.Add(entry.Path);
+                        }
+                    }
+                    finally
+                    {
+                        if (runFinally) enumerator.Dispose();
+                    }
+
+                    aja.work = aix;
+                    aja.force = false;
+                    aiz.round++;
+                    L9: goto L0;
+                    L10:
+                    aiu.Pending = Enumerable.ToList(aja.deferred.Values);
+                    result = aiu;
+                }
+                catch (Exception ex)
+                {
+                    air = -2;
+                    ais.SetException(ex);
+                    return;
+                }
+
+                L11: ;
+                air = -2;
+                ais.SetResult(result);
+            }
+
+            [System.Diagnostics.DebuggerHidden]
+            void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) => ais.SetStateMachine(param0);
+        }
+
+        private sealed class ec
+        {
+            public UpdateEngine.eb ajq;
+            public UpdateEngine.dy ajr;
+            public SemaphoreSlim gate;
+            public ec()
+            {
+            }
+
+            [System.Diagnostics.DebuggerStepThrough]
+            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(UpdateEngine.ec.DownloadMachine))]
+            public Task ajs(Entry entry)
+            {
+                UpdateEngine.ec.DownloadMachine machine = default;
+                machine.scope = this;
+                machine.entry = entry;
+                machine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
+                machine.state = -1;
+                System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder = machine.builder;
+                builder.Start<DownloadMachine>(ref machine);
+                return machine.builder.Task;
+            }
+
+            [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+            internal struct DownloadMachine : System.Runtime.CompilerServices.IAsyncStateMachine
+            {
+                public int state;
+                public System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder;
+                public UpdateEngine.ec scope;
+                public Entry entry;
+                private System.Runtime.CompilerServices.TaskAwaiter pendingAwaiter;
+                private object boxed;
+                void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
+                {
+                    try
+                    {
+                        bool runFinally = true;
+                        int current;
+                        System.Runtime.CompilerServices.TaskAwaiter awaiter;
+                        switch (state)
+                        {
+                            case 0: break;
+                            case 1: goto L1;
+                            default:
+                                awaiter = scope.gate.WaitAsync().GetAwaiter();
+                                if (awaiter.IsCompleted)
+                                {
+                                    goto L0;
+                                }
+
+                                state = 0;
+                                pendingAwaiter = awaiter;
+                                builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ec.DownloadMachine>(ref awaiter, ref this);
+                                runFinally = false;
+                                return;
+                        }
+
+                        awaiter = pendingAwaiter;
+                        System.Runtime.CompilerServices.TaskAwaiter empty;
+                        empty = default(System.Runtime.CompilerServices.TaskAwaiter);
+                        pendingAwaiter = empty;
+                        state = -1;
+                        L0:
+                        awaiter.GetResult();
+                        awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                        L1:
+                        try
+                        {
+                            current = state;
+                            if (current != 1)
+                            {
+                            }
+                            else goto L2;
+                            awaiter = scope.ajr.aje.Download(entry).GetAwaiter();
+                            if (awaiter.IsCompleted)
+                            {
+                                goto L3;
+                            }
+
+                            state = 1;
+                            pendingAwaiter = awaiter;
+                            builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ec.DownloadMachine>(ref awaiter, ref this);
+                            runFinally = false;
+                            return;
+                            L2:
+                            awaiter = pendingAwaiter;
+                            empty = default(System.Runtime.CompilerServices.TaskAwaiter);
+                            pendingAwaiter = empty;
+                            state = -1;
+                            L3:
+                            awaiter.GetResult();
+                            awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                            // The completed count rises only after a successful download. The gate
+                            // is released on every exit once it was acquired, including on
+                            // failures.
+                            Interlocked.Increment(ref scope.ajq.done);
+                        }
+                        finally
+                        {
+                            if (runFinally)
+                            {
+                                scope.gate.Release();
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        state = -2;
+                        builder.SetException(ex);
+                        return;
+                    }
+
+                    state = -2;
+                    builder.SetResult();
+                }
+
+                [System.Diagnostics.DebuggerHidden]
+                void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) => builder.SetStateMachine(param0);
+            }
+        }
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+        private partial struct ee : System.Runtime.CompilerServices.IAsyncStateMachine
+        {
+            public int ajy;
+            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool> ajz;
+            public UpdateEngine aka;
+            public IList<Entry> entries;
+            public bool force;
+            public HashSet<string> forced;
+            public Dictionary<string, PendingFile> deferred;
+            public SyncOutcome outcome;
+            public HashSet<string> akb;
+            public Timer akc;
+            public Task[] akd;
+            public Func<Entry, Task> ake;
+            public UpdateEngine.ec akf;
+            public Exception akg;
+            public bool akh;
+            public TimerCallback aki;
+            public Action akj;
+            public UpdateEngine.eb akk;
+            public Journal akl;
+            public Action akm;
+            public UpdateEngine.dy akn;
+            private System.Runtime.CompilerServices.TaskAwaiter ako;
+            private object akp;
+        }
+
+        private sealed class dy
+        {
+            public List<Entry> changes;
+            public Dictionary<string, Change> snapshots;
+            public string folder;
+            public Journal journal;
+            public UpdateEngine aje;
+            public IList<Entry> entries;
+            public bool force;
+            public HashSet<string> forced;
+            public Dictionary<string, PendingFile> deferred;
+            public SyncOutcome outcome;
+
+            public dy()
+            {
+            }
+
+            public void ajf()
+            {
+                int scanned, reused, hashed, touched, stale;
+                Stopwatch clock;
+                List<Entry> toHash;
+                Entry entry;
+                string target;
+                FileStamp stamp;
+                bool isForced;
+                FileInfo info;
+                long length;
+                dy.HashScope hashing = new dy.HashScope();
+                hashing.owner = this;
+                scanned = 0;
+                reused = 0;
+                hashed = 0;
+                touched = 0;
+                stale = 0;
+                clock = Stopwatch.StartNew();
+                toHash = new List<Entry>();
+                foreach (Entry item in entries)
+                {
+                    entry = item;
+                    scanned++;
+                    if (ClientPaths.IsUserLocalPath(entry.Path) || deferred.ContainsKey(entry.Path))
+                    {
+                    }
+                    else
+                    {
+                        target = aje.ScanTarget(entry.Path);
+                        isForced = forced.Contains(entry.Path);
+                        // The stored stamp is trusted without touching the disk only when neither
+                        // force nor a forced path applies and the stamp's valid hash and size both
+                        // equal the catalog's.
+                        if (!force && !isForced && aje.Verified.TryGetValue(target, out stamp) && stamp != null && ClientPaths.ValidHash(stamp.Hash) && stamp.Hash == entry.Hash && stamp.Size == entry.Size)
+                        {
+                            reused++;
+                            // Progress is throttled to about one report per 250 ms for reused
+                            // files and 200 ms for checked ones, and the last entry always
+                            // reports. Reuse is capped at 99 percent.
+                            if (clock.ElapsedMilliseconds >= 250L || scanned == entries.Count)
+                            {
+                                aje.Report("Checking update", reused.ToString("N0") + " trusted · " + changes.Count.ToString("N0") + " to update · CHECK FILES = full repair", Math.Min(99, (int)(100L * scanned / Math.Max(1, entries.Count))), false);
+                                clock.Restart();
+                            }
+                        }
+                        else
+                        {
+                            touched++;
+                            if (!File.Exists(target))
+                            {
+                                snapshots[entry.Path] = new Change { Path = entry.Path, Existed = false, Before = null, After = entry.Hash };
+                                changes.Add(entry);
+                            }
+                            else if (force || isForced)
+                            {
+                                toHash.Add(entry);
+                            }
+                            else if (aje.Verified.TryGetValue(target, out stamp) && stamp != null && ClientPaths.ValidHash(stamp.Hash))
+                            {
+                                info = new FileInfo(target);
+                                // An unchanged length and last-write time mean the stamp still
+                                // describes the file, so its hash is used as Before without
+                                // rehashing. A matching catalog hash still queues a rehash.
+                                if (info.Length == stamp.Size && info.LastWriteTimeUtc.Ticks == stamp.Modified)
+                                {
+                                    snapshots[entry.Path] = new Change { Path = entry.Path, Existed = true, Before = stamp.Hash, After = entry.Hash };
+                                    if (stamp.Hash != entry.Hash || stamp.Size != entry.Size) changes.Add(entry); else toHash.Add(entry);
+                                }
+                                else
+                                {
+                                    // A stamp whose size or time no longer matches is dropped and
+                                    // counted as healed, and the file is hashed fresh.
+                                    stale++;
+                                    aje.Verified.Remove(target);
+                                    toHash.Add(entry);
+                                }
+                            }
+                            else
+                            {
+                                info = new FileInfo(target);
+                                length = info.Length;
+                                // Without a stamp, a size difference already proves a change, so
+                                // hashing is skipped. Before stays null because the old hash is
+                                // unknown.
+                                if (!(length == entry.Size))
+                                {
+                                    snapshots[entry.Path] = new Change { Path = entry.Path, Existed = true, Before = null, After = entry.Hash };
+                                    changes.Add(entry);
+                                }
+                                else toHash.Add(entry);
+                            }
+                            if (clock.ElapsedMilliseconds >= 200L || scanned == entries.Count)
+                            {
+                                aje.Report(force ? "Checking game files" : "Checking update", force ? scanned.ToString("N0") + " / " + entries.Count.ToString("N0") : touched.ToString("N0") + " checked · " + changes.Count.ToString("N0") + " to update · " + reused.ToString("N0") + " trusted", (int)(100L * scanned / Math.Max(1, entries.Count)), false);
+                                clock.Restart();
+                            }
+                        }
+                    }
+                }
+                hashing.hashResults = new ConcurrentDictionary<string, FileStamp>(StringComparer.OrdinalIgnoreCase);
+                hashing.hashDeferred = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                hashing.hashErrors = new ConcurrentQueue<Exception>();
+                List<Entry> pending = toHash;
+                ParallelOptions options = new ParallelOptions();
+                // At least two workers are used, even on a single core.
+                options.MaxDegreeOfParallelism = Math.Max(2, Environment.ProcessorCount);
+                Parallel.ForEach(pending, options, new Action<Entry>(hashing.HashOne));
+                // Only the first non-transient hashing error is rethrown, and only after all
+                // hashing has finished. Transient errors defer the file instead.
+                if (hashing.hashErrors.TryDequeue(out var error)) throw error;
+                foreach (Entry item in toHash)
+                {
+                    entry = item;
+                    if (hashing.hashDeferred.TryGetValue(entry.Path, out string reason))
+                    {
+                        deferred[entry.Path] = aje.Pend(entry, "busy while checking: " + reason);
+                    }
+                    else
+                    {
+                        // Every non-deferred file must have a result. A missing one is treated as
+                        // a hard error rather than a silent skip.
+                        if (!hashing.hashResults.TryGetValue(entry.Path, out FileStamp fresh)) throw new Exception("Hash result missing: " + entry.Path);
+                        aje.Verified[aje.ScanTarget(entry.Path)] = fresh;
+                        hashed++;
+                        snapshots[entry.Path] = new Change { Path = entry.Path, Existed = true, Before = fresh.Hash, After = entry.Hash };
+                        if (fresh.Size != entry.Size || fresh.Hash != entry.Hash) changes.Add(entry);
+                    }
+                }
+                outcome.Scanned += scanned;
+                outcome.DiskTouches += touched;
+                outcome.Hashed += hashed;
+                outcome.Healed += stale;
+                aje.Trace("Client check scanned=" + scanned + " reused=" + reused + " disk=" + touched + " hashed=" + hashed + " changes=" + changes.Count + " staleStamps=" + stale + " force=" + force);
+            }
+
+            public void ajg() => aje.CheckFreeSpace(changes);
+
+            internal sealed class HashScope
+            {
+                public dy owner;
+                public ConcurrentDictionary<string, FileStamp> hashResults;
+                public ConcurrentDictionary<string, string> hashDeferred;
+                public ConcurrentQueue<Exception> hashErrors;
+
+                public HashScope()
+                {
+                }
+
+                public void HashOne(Entry entry)
+                {
+                    Func<FileStamp> factory = null;
+                    HashItem item = new HashItem();
+                    item.scope = this;
+                    item.owner = owner;
+                    item.entry = entry;
+                    try
+                    {
+                        ConcurrentDictionary<string, FileStamp> results = hashResults;
+                        string path = item.entry.Path;
+                        UpdateEngine engine = owner.aje;
+                        if (factory == null) factory = new Func<FileStamp>(item.Stamp);
+                        results[path] = engine.WithRetry<FileStamp>(factory, item.entry.Path);
+                    }
+                    catch (Exception ex)
+                    {
+                        if (ClientPaths.IsTransient(ex)) hashDeferred[item.entry.Path] = ex.Message;
+                        else hashErrors.Enqueue(ex);
+                    }
+                }
+
+                internal sealed class HashItem
+                {
+                    public HashScope scope;
+                    public dy owner;
+                    public Entry entry;
+
+                    public HashItem()
+                    {
+                    }
+
+                    public FileStamp Stamp() => UpdateEngine.StableStamp(owner.aje.ScanTarget(entry.Path));
+                }
+            }
+        }
+
+        private sealed class eb
+        {
+            public dy ajm;
+            public List<Entry> unique;
+            public int done;
+            public List<Entry> toApply;
+
+            public eb()
+            {
+            }
+
+            public void ajn(object state)
+            {
+                long total = Interlocked.Read(ref ajm.aje.bytesTotal);
+                // Both percentages clamp BytesDone to the total, and a zero total is treated as 1.
+                // Downloading fills 0 to 85 of the bar; for example, 50 of 200 bytes shows 25%
+                // text and 21 on the bar.
+                ajm.aje.Report("Downloading " + Volatile.Read(ref done) + " / " + unique.Count + " (" + (int)Math.Min(100L, Math.Min(total, ajm.aje.BytesDone) * 100L / Math.Max(1L, total)) + "%)", ajm.aje.SpeedLine(), (int)(Math.Min(total, ajm.aje.BytesDone) * 85L / Math.Max(1L, total)), false);
+            }
+
+            public void ajo()
+            {
+                Change change;
+                string reason;
+                ReconcileState state;
+                foreach (Entry entry in ajm.changes)
+                {
+                    if (ClientPaths.IsUserLocalPath(entry.Path))
+                    {
+                    }
+                    else
+                    {
+                        change = ajm.snapshots[entry.Path];
+                        state = ajm.aje.Reconcile(entry, change, out reason);
+                        // Reconcile sorts each change: already current is only counted, deferred
+                        // is set aside with its reason, and anything else is journaled and queued.
+                        // Healed additionally counts as a repair.
+                        if (state == UpdateEngine.ReconcileState.AlreadyCurrent)
+                        {
+                            ajm.outcome.AlreadyCurrent++;
+                        }
+                        else if (state == UpdateEngine.ReconcileState.Deferred)
+                        {
+                            ajm.deferred[entry.Path] = ajm.aje.Pend(entry, reason);
+                        }
+                        else
+                        {
+                            if (state == UpdateEngine.ReconcileState.Healed) ajm.outcome.Healed++;
+                            ajm.journal.Changes.Add(change);
+                            toApply.Add(entry);
+                        }
+                    }
+                }
+
+                // The journal is written atomically before any file is replaced, and only when
+                // there is work to do. Stale progress from an earlier run is deleted first, so its
+                // indices can't be applied to this journal.
+                if (toApply.Count > 0)
+                {
+                    ajm.aje.DeleteProgress();
+                    ClientPaths.AtomicText(ajm.aje.ActiveJournal, ajm.aje.json.Serialize(ajm.journal));
+                }
+            }
+
+            public void ajp()
+            {
+                int applied = 0;
+                long totalBytes = 0L;
+                int sizeIndex;
+                for (sizeIndex = 0; sizeIndex < toApply.Count; sizeIndex++) totalBytes += Math.Max(0L, toApply[sizeIndex].Size);
+                long appliedBytes = 0L;
+                int index;
+                Entry entry;
+                Change change;
+                string target, backup;
+                bool drifted;
+                string reason;
+                ReconcileState state;
+                string temp, part, lockError;
+                int attempt;
+                string backupHash, partPath;
+                using (UpdateEngine.ProgressWriter progress = new UpdateEngine.ProgressWriter(ajm.aje.ProgressJournal, ajm.journal.Id))
+                {
+                    for (index = 0; index < toApply.Count; index++)
+                    {
+                        entry = toApply[index];
+                        // Journal.Changes lines up by index with toApply because ajo appends to
+                        // both in the same order. Progress records therefore use the same index.
+                        change = ajm.journal.Changes[index];
+                        // Bytes are counted before the file is handled, so deferred and skipped
+                        // files still advance the progress bar. Negative sizes count as zero.
+                        appliedBytes += Math.Max(0L, entry.Size);
+                        // These checks run before each file, so a game launch or a developer-sync
+                        // switch aborts with an exception before the next write. The message tells
+                        // the caller to restore the previous files.
+                        if (ajm.aje.host.GameRunning()) throw new GameStartedException("Game started during update. Restoring previous files.");
+                        if (ajm.aje.host.Developer) throw new Exception("Developer sync was enabled during update. Restoring previous files.");
+                        target = ajm.aje.Target(entry.Path);
+                        backup = Path.Combine(ajm.folder, "original", entry.Path.Replace('/', '\\'));
+                        ClientPaths.NoLinks(backup);
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        // A file counts as drifted when it no longer matches what the scan saw: it
+                        // was expected but is now gone, or its hash differs from the recorded
+                        // Before hash, or it was expected absent but now exists. Drifted files are
+                        // reconciled again before anything is written, so an external change is
+                        // never overwritten blindly.
+                        drifted = change.Existed ? !File.Exists(target) || ClientPaths.Hash(target) != change.Before : File.Exists(target);
+                        if (drifted)
+                        {
+                            state = ajm.aje.Reconcile(entry, change, out reason);
+                            progress.Record(index, change);
+                            if (state == UpdateEngine.ReconcileState.AlreadyCurrent)
+                            {
+                                ajm.outcome.AlreadyCurrent++;
+                                continue;
+                            }
+
+                            if (state == UpdateEngine.ReconcileState.Deferred)
+                            {
+                                ajm.deferred[entry.Path] = ajm.aje.Pend(entry, reason);
+                                continue;
+                            }
+
+                            ajm.outcome.Healed += 1;
+                        }
+
+                        // A unique temp name next to the target keeps the replace on one volume
+                        // and avoids collisions with leftovers from earlier runs. The finally
+                        // block removes it on every path.
+                        temp = string.Concat(target, ".mivabex-new-", Guid.NewGuid().ToString("N"));
+                        try
+                        {
+                            part = ajm.aje.PartPath(entry);
+                            if (!File.Exists(part)) throw new Exception("Downloaded file missing, it will be downloaded again: " + entry.Path);
+                            File.Copy(part, temp);
+                            // The copy is verified, not the part file in place. A part that fails
+                            // the hash is deleted so the next run downloads it again.
+                            if (ClientPaths.Hash(temp) != entry.Hash)
+                            {
+                                try
+                                {
+                                    File.Delete(part);
+                                }
+                                catch
+                                {
+                                }
+
+                                throw new Exception("Downloaded file integrity mismatch: " + entry.Path);
+                            }
+
+                            // Attempted is recorded before the target is touched, so an
+                            // interrupted run knows this index may have been written and needs
+                            // restoring.
+                            change.Attempted = true;
+                            progress.Record(index, change);
+                            if (change.Existed)
+                            {
+                                Directory.CreateDirectory(Path.GetDirectoryName(backup));
+                                lockError = null;
+                                attempt = 0;
+                                while (true)
+                                {
+                                    try
+                                    {
+                                        File.Replace(temp, target, backup);
+                                        lockError = null;
+                                        break;
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        if (!ClientPaths.IsTransient(ex)) throw;
+                                        // A transient failure is retried only while the starting
+                                        // state still holds: target and temp both exist, no backup
+                                        // has been written yet, and the target still hashes to
+                                        // Before. If any of these fails, the replace may have
+                                        // partly happened, so the error is rethrown instead of
+                                        // retrying over a changed state.
+                                        if (!File.Exists(target) || !File.Exists(temp) || File.Exists(backup) || !(ClientPaths.Hash(target) == change.Before)) throw;
+                                        lockError = ex.Message;
+                                        // With RetryAttempts attempts, the last failure leaves
+                                        // lockError set and the loop ends without sleeping. The
+                                        // file is then deferred, not failed.
+                                        if (!(attempt + 1 < UpdateEngine.RetryAttempts))
+                                        {
+                                            break;
+                                        }
+
+                                        // The backoff index is clamped, so attempts beyond the
+                                        // table length keep reusing its last delay.
+                                        Thread.Sleep(UpdateEngine.RetryBackoffMs[Math.Min(attempt, UpdateEngine.RetryBackoffMs.Length - 1)]);
+                                    }
+
+                                    attempt++;
+                                }
+
+                                if (lockError != null)
+                                {
+                                    // Attempted is cleared again and recorded because the target
+                                    // was never replaced. Recovery must not treat this index as
+                                    // written.
+                                    change.Attempted = false;
+                                    progress.Record(index, change);
+                                    ajm.deferred[entry.Path] = ajm.aje.Pend(entry, "in use by another process: " + lockError);
+                                    UpdateEngine engine = ajm.aje;
+                                    object[] parts = new object[7];
+                                    parts[0] = "H3 deferred locked file after ";
+                                    parts[1] = UpdateEngine.RetryAttempts;
+                                    parts[2] = " attempts: ";
+                                    parts[3] = entry.Path;
+                                    parts[4] = " (";
+                                    parts[5] = lockError;
+                                    parts[6] = ")";
+                                    engine.Trace(string.Concat(parts));
+                                    continue;
+                                }
+
+                                // The backup holds whatever was on disk at replace time, which can
+                                // differ from the Before hash taken at scan time. Before is
+                                // updated to the backup's real hash so a restore puts back the
+                                // true previous contents.
+                                backupHash = ClientPaths.Hash(backup);
+                                if (backupHash != change.Before)
+                                {
+                                    ajm.aje.Trace("H2 backup hash refreshed for " + entry.Path + " (file changed between check and replace; original preserved in backup)");
+                                    change.Before = backupHash;
+                                    progress.Record(index, change);
+                                    ajm.outcome.Healed += 1;
+                                }
+                            }
+                            else File.Move(temp, target);
+                            ajm.aje.Verified.Remove(target);
+                            applied++;
+                            ajm.outcome.Applied++;
+                        }
+                        finally
+                        {
+                            if (File.Exists(temp)) File.Delete(temp);
+                        }
+
+                        // Small batches report every file, and large ones (200 or more) every
+                        // tenth applied file and the last one. The bar covers 85 to 99 percent,
+                        // with 0 to 85 used by downloading; for example, half the bytes applied
+                        // gives 85 + 7 = 92.
+                        if (toApply.Count < 200 || applied % 10 == 0 || index == toApply.Count - 1)
+                        {
+                            UpdateEngine engine = ajm.aje;
+                            object[] parts = new object[11];
+                            parts[0] = "Applying ";
+                            parts[1] = (index + 1);
+                            parts[2] = " / ";
+                            parts[3] = toApply.Count;
+                            parts[4] = " - ";
+                            parts[5] = (Math.Min(appliedBytes, totalBytes) / 1048576L);
+                            parts[6] = " / ";
+                            parts[7] = (totalBytes / 1048576L);
+                            parts[8] = " MB (";
+                            parts[9] = Math.Min(100L, appliedBytes * 100L / Math.Max(1L, totalBytes));
+                            parts[10] = "%)";
+                            engine.Report(string.Concat(parts), entry.Path, 85 + (int)Math.Min(14L, appliedBytes * 14L / Math.Max(1L, totalBytes)), false);
+                        }
+
+                        // Progress is synced before the journal is rewritten, and only then is the
+                        // checkpoint marked done, so the journal on disk never trails the progress
+                        // record.
+                        if (progress.CheckpointDue)
+                        {
+                            progress.Sync();
+                            ClientPaths.AtomicText(ajm.aje.ActiveJournal, ajm.aje.json.Serialize(ajm.journal));
+                            progress.CheckpointDone();
+                        }
+                    }
+                }
+
+                // The journal and progress are removed only after every index is processed. An
+                // exception leaves them in place for restore. Part files are then cleaned up one
+                // by one, and a failed delete never fails the update.
+                File.Delete(ajm.aje.ActiveJournal);
+                ajm.aje.DeleteProgress();
+                foreach (Entry leftover in toApply)
+                {
+                    try
+                    {
+                        partPath = ajm.aje.PartPath(leftover);
+                        if (File.Exists(partPath)) File.Delete(partPath);
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+        }
+    }
+}
