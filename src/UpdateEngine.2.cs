@@ -182,6 +182,7 @@ namespace MivaBex
             FastInstallRecord rec = new FastInstallRecord
             {
                 Root = root, Manifest = VerifiedEnvelopeHash, Revision = revision,
+                ActiveFeed = "latest",
                 Stamps = new Dictionary<string, FileStamp>(Verified, StringComparer.OrdinalIgnoreCase)
             };
             ClientPaths.AtomicText(FastRecordPath, new JavaScriptSerializer { MaxJsonLength = 32 << 20 }.Serialize(rec));

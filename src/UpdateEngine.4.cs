@@ -19,7 +19,7 @@ namespace MivaBex
             Stopwatch total = Stopwatch.StartNew();
             if (File.Exists(ActiveJournal))
             {
-                RecoveryResult recovery = await Task.Run(Recover);
+                RecoveryResult recovery = await Task.Run(RecoverOrClean);
                 if (recovery == RecoveryResult.DeferredGameRunning)
                     return Done(UpdateStatus.WaitingForGame, "recovery-wait", total, "Close all game clients to finish restoring the interrupted update. It continues automatically.");
                 if (recovery == RecoveryResult.DeferredLocked)
@@ -39,7 +39,7 @@ namespace MivaBex
             bool fullVerifyDue = force || healCheck || FullVerifyDue();
 
             Report("Checking for updates", "Checking for the latest client version.", 0, false);
-            RevisionProbe probe = await TryFastProbe();
+            RevisionProbe probe = await ProbeRevisionAsync();
             // While any client is running only the revision probe decides here;
             // a newer revision is not downloaded until every client closes.
             bool gameStarting = host.GameRunning();
@@ -104,7 +104,7 @@ namespace MivaBex
                     Trace("L1: game started; feed download postponed");
                     return Done(UpdateStatus.WaitingForGame, "probe-wait", total, "A client update is waiting. Close all game clients to install it; it continues automatically.");
                 }
-                downloaded = await FetchCached("patch/latest.json", "latest", 64 * 1024 * 1024, false);
+                downloaded = await FetchFeed("patch/latest.json", "latest", 64 * 1024 * 1024, false);
                 feedData = downloaded.Data;
             }
             // Reaching here with a cached feed while a game runs skips both the download and the
@@ -116,14 +116,14 @@ namespace MivaBex
                 Trace("Fast update check completed in " + total.ElapsedMilliseconds + " ms");
                 return Ready("Fast verified unchanged", Current.Revision, Current, total, "Latest published update unchanged. CHECK FILES performs a full repair scan.", 0);
             }
-            Feed feed = await Task.Run(() => Feed.Parse(feedData));
+            Feed feed = await Task.Run(() => ReadVerifiedFeed(feedData));
             // The feed is stored only after Feed.Parse returns, so bytes that fail to parse are
             // never cached; a 304 (NotModified) response leaves the stored copy as it was.
             if (downloaded != null && !downloaded.NotModified) StoreFeed("latest", feedData, downloaded);   // keep the bytes that produced this verdict
             Trace("Update manifest checked in " + manifestTime.ElapsedMilliseconds + " ms; files=" + feed.Files.Length);
             // Forced and self-heal runs skip the install record, so the shortcut below cannot
             // apply and every file gets checked.
-            FastInstallRecord active = force || healCheck ? null : await Task.Run(LoadInstallRecord); // disk read/parse off the UI thread
+            FastInstallRecord active = force || healCheck ? null : await Task.Run(ReadInstallRecord); // disk read/parse off the UI thread
             // Files left pending by an earlier update lose their cached stamps
             // and are repaired in this run.
             HashSet<string> forced = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -43,7 +43,7 @@ namespace MivaBex
                     changes.Add(new Entry
                     {
                         Path = c.Path,
-                        Hash = c.Remote,
+                        Hash = c.After,
                         Size = c.Size,
                         CaseSensitive = c.CaseSensitive,
                         Pack = c.Pack
@@ -135,7 +135,7 @@ namespace MivaBex
                                     {
                                         // The read cap is the file size plus ManifestMaxBytes. The
                                         // exact size is checked separately below.
-                                        bytes = await Fetch(entry.Path, entry.Size + ManifestMaxBytes);
+                                        bytes = await FetchOrigin(entry.Path, entry.Size + ManifestMaxBytes);
                                     }
                                     catch (WebException)
                                     {
@@ -150,7 +150,7 @@ namespace MivaBex
                                     // compares the part file's hash before it applies.
                                     if (entry.Pack == null)
                                     {
-                                        string digest = Sha256(bytes);
+                                        string digest = Sha256Hex(bytes);
                                         if (!string.Equals(digest, entry.Hash, StringComparison.OrdinalIgnoreCase))
                                             throw new Exception("Downloaded file hash does not match the manifest.");
                                     }
@@ -213,7 +213,7 @@ namespace MivaBex
                             string acc;
                             apply = claimed.TryGetValue(entry.Path, out acc)
                                 ? acc == SyncPolicy.Effective(entry)
-                                : string.Equals(Sha256File(part), entry.Hash, StringComparison.OrdinalIgnoreCase);
+                                : string.Equals(ClientPaths.Hash(part), entry.Hash, StringComparison.OrdinalIgnoreCase);
                         }
                         if (apply)
                         {
@@ -285,7 +285,7 @@ namespace MivaBex
             try
             {
                 // The query changes every 30 seconds so intermediate caches cannot serve a stale probe.
-                byte[] bytes = await Fetch("patch/revision.json?t=" + DateTime.UtcNow.Ticks / 300000000L, 4096);
+                byte[] bytes = await FetchOrigin("patch/revision.json?t=" + DateTime.UtcNow.Ticks / 300000000L, 4096);
                 RevisionProbe probe = json.Deserialize<RevisionProbe>(Encoding.UTF8.GetString(bytes));
                 // A probe counts only with a positive revision and a manifest hash of exactly 64
                 // hex digits. Anything else, including a network or parse failure, makes the

@@ -14,7 +14,7 @@ var mirrors=new List<string>{patchOrigin};foreach(var mirror in Mirrors??new str
 for(int a=0;a<Math.Max(1,DownloadAttempts);a++){string origin=mirrors[a%mirrors.Count];try{await DownloadOnce(entry,part,origin);last=null;break;}catch(Exception ex){last=ex;if(ex.Message.StartsWith("File exceeds signed size",StringComparison.Ordinal)||ex.Message.StartsWith("Unexpected file size",StringComparison.Ordinal)){try{global::System.IO.File.Delete(part);}catch{}}if(a+1<Math.Max(1,DownloadAttempts))Trace("Download retry "+(a+1)+" for "+entry.Path+" via "+origin+": "+ex.Message);}if(last!=null&&a+1<Math.Max(1,DownloadAttempts))await Task.Delay(DownloadBackoffMs[Math.Min(a,DownloadBackoffMs.Length-1)]);}
 // The hash is checked only once all attempts are done; a mismatch deletes the partial file so a
 // later call starts over.
-if(last!=null)throw last;string got=await Task.Run(()=>HashFile(part));if(got!=entry.Hash){try{global::System.IO.File.Delete(part);}catch{}throw new Exception("File integrity mismatch: "+entry.Path);}}
+if(last!=null)throw last;string got=await Task.Run(()=>ClientPaths.Hash(part));if(got!=entry.Hash){try{global::System.IO.File.Delete(part);}catch{}throw new Exception("File integrity mismatch: "+entry.Path);}}
 /// <summary>
 /// An empty object is never requested; an empty partial file stands in for it, and the hash check
 /// still runs.
@@ -29,12 +29,12 @@ long expected=entry.Size-existing;
 // Bytes beyond the signed size abort the download, so a longer body from any source never reaches
 // the disk past that limit.
 if(response.Content.Headers.ContentLength!=null&&response.Content.Headers.ContentLength.Value!=expected)throw new Exception("Unexpected file size: "+entry.Path);using(var source=await response.Content.ReadAsStreamAsync())using(var target=new global::System.IO.FileStream(part,append?global::System.IO.FileMode.Append:global::System.IO.FileMode.Create,global::System.IO.FileAccess.Write,global::System.IO.FileShare.None,65536,true)){var buffer=new byte[65536];long written=existing;int n;while((n=await source.ReadAsync(buffer,0,buffer.Length,timeout.Token))>0){written+=n;if(written>entry.Size)throw new Exception("File exceeds signed size.");await target.WriteAsync(buffer,0,n,timeout.Token);Interlocked.Add(ref bytesDone,n);}target.Flush(true);if(written!=entry.Size)throw new global::System.IO.IOException("Incomplete download: "+entry.Path);}}}}
-async Task<int> PreDownload(){
+internal async Task<int> PreDownload(){
 if(Current==null||Current.Files==null||Current.Files.Length==0){Trace("Pre-download skipped: current feed unknown");return 0;}
 // The interval is reset before any fetch, so a failing feed is retried only after 10 to 19 minutes
 // more than the base interval.
 if(DateTime.UtcNow<nextPreDownloadUtc)return 0;nextPreDownloadUtc=DateTime.UtcNow.AddMinutes(PreDownloadIntervalMinutes+new Random().Next(0,10));PruneParts();
-byte[] data=null;FetchResult next=null;try{next=await FetchCached("patch/next.json","next",64L*1024*1024,false);data=next.Data;}catch(Exception ex){Trace("Pre-download: no next revision ("+ex.Message+")");}
+byte[] data=null;FetchResult next=null;try{next=await FetchFeed("patch/next.json","next",64L*1024*1024,false);data=next.Data;}catch(Exception ex){Trace("Pre-download: no next revision ("+ex.Message+")");}
 if(data==null)return 0;Feed feed;try{feed=DecodeFeed(data);}catch(Exception ex){Trace("Pre-download: no next revision ("+ex.Message+")");return 0;}
 if(!next.NotModified)StoreFeed("next",data,next);if(feed.Revision==preparedRevision){Trace("Pre-download: revision "+feed.Revision+" already prepared");return 0;}
 if(Current!=null&&feed.Revision<=Current.Revision){Trace("Pre-download: next revision "+feed.Revision+" is not newer");return 0;}
@@ -45,7 +45,7 @@ var queue=new HashSet<string>(StringComparer.Ordinal);var needed=new List<Entry>
 foreach(var f in feed.Files){if(known.Contains(f.Hash)||!queue.Add(f.Hash))continue;bytes+=f.Size;if(bytes>PreDownloadMaxBytes){Trace("Pre-download: capped at "+Mb(PreDownloadMaxBytes));break;}needed.Add(f);}
 // At most two objects download at once.
 int ok=0;using(var gate=new SemaphoreSlim(2)){
-var tasks=needed.Select(async e=>{await gate.WaitAsync();try{await PreFetchOne(e);if(await PartReady(e))Interlocked.Increment(ref ok);}catch(Exception ex){Trace("Pre-download skipped "+e.Path+": "+ex.Message);}finally{gate.Release();}}).ToArray();
+var tasks=needed.Select(async e=>{await gate.WaitAsync();try{await PreFetchOne(e);if(await VerifyLocalPart(e))Interlocked.Increment(ref ok);}catch(Exception ex){Trace("Pre-download skipped "+e.Path+": "+ex.Message);}finally{gate.Release();}}).ToArray();
 await Task.WhenAll(tasks);}
 // The revision counts as prepared only when every queued object is ready; a capped or partly
 // failed run is tried again later.
@@ -53,7 +53,7 @@ if(ok==needed.Count)preparedRevision=feed.Revision;
 Trace("Pre-download: revision "+feed.Revision+" ready "+ok+" / "+needed.Count+" object(s)");return ok;}
 async Task PreFetchOne(Entry e){
 string part=PartPath(e);
-if(!(await PartReady(e))){await DownloadFile(e);}
+if(!(await VerifyLocalPart(e))){await DownloadFile(e);}
 }
 }
 }

@@ -46,8 +46,8 @@ public sealed partial class UpdateEngine
         if (String.IsNullOrEmpty(probe.DeltaIndex)) return Tuple.Create((UpdateResult)null, "feed has no delta index");
         // A pending file without a signed hash can't be checked against delta data, so the full
         // path handles it.
-        if (pending.Files.Any(delegate(PendingFile p) { return p.FileHash == null; })) return Tuple.Create((UpdateResult)null, "pending re-verify paths without a signed hash");
-        FastInstallRecord record = await Task.Run(FastInstallReader);
+        if (pending.Files.Any(delegate(PendingFile p) { return p.Hash == null; })) return Tuple.Create((UpdateResult)null, "pending re-verify paths without a signed hash");
+        FastInstallRecord record = await Task.Run(ReadInstallRecord);
         if (record == null || record.Revision <= 0) return Tuple.Create((UpdateResult)null, "no install record (new install)");
         if (probe.Revision < record.Revision) return Tuple.Create((UpdateResult)null, "feed revision older than installed");
         if (File.Exists(ActiveJournal)) return Tuple.Create((UpdateResult)null, "transaction still open");

@@ -184,7 +184,7 @@ namespace MivaBex
         {
             return new UpdateResult { Status = UpdateStatus.Ready, Mode = mode, Revision = revision, Feed = feed, Detail = detail, Pending = pending, ElapsedMs = clock.ElapsedMilliseconds };
         }
-        UpdateResult Done(UpdateStatus status, string mode, Stopwatch clock, string detail)
+        UpdateResult Done(UpdateStatus status, string mode, Stopwatch clock, string detail = null)
         {
             return new UpdateResult { Status = status, Mode = mode, Detail = detail, ElapsedMs = clock.ElapsedMilliseconds, Revision = stateRevision };
         }
@@ -353,9 +353,9 @@ namespace MivaBex
             if (!string.Equals(journal.Root, root, StringComparison.OrdinalIgnoreCase)) return "journal belongs to another client (" + journal.Root + ")";
             try
             {
-                string backups = Path.GetFullPath(Path.Combine(root, ".mivabex-player", "backups")) + "\\";
+                string backups = Path.GetFullPath(Path.Combine(root, ".mivabex-player", "backups")) + Path.DirectorySeparatorChar;
                 // The backup folder must lie under the root's backups directory; the trailing
-                // backslash stops a sibling such as "backups2" from matching.
+                // separator stops a sibling such as "backups2" from matching.
                 if (string.IsNullOrEmpty(journal.Folder) || !Path.GetFullPath(journal.Folder).StartsWith(backups, StringComparison.OrdinalIgnoreCase)) return "invalid recovery folder";
                 var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var change in journal.Changes)
