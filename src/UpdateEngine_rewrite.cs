@@ -185,6 +185,73 @@ namespace MivaBex
             void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) => ais.SetStateMachine(param0);
         }
 
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+        private partial struct dx
+        {
+            public int air;
+            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<SyncOutcome> ais;
+            public UpdateEngine ait;
+            public IList<Entry> entries;
+            public bool force;
+            public bool fullVerify;
+            public HashSet<string> forced;
+            public SyncOutcome aiu;
+            public HashSet<string> aiv;
+            public bool aiw;
+            public List<Entry> aix;
+            public Func<List<Entry>> aiy;
+            public UpdateEngine.dw aiz;
+            public UpdateEngine.dv aja;
+            private System.Runtime.CompilerServices.TaskAwaiter<bool> ajb;
+            private System.Runtime.CompilerServices.TaskAwaiter<List<Entry>> ajd;
+        }
+
+        private sealed class dv
+        {
+            public UpdateEngine aio;
+            public Dictionary<string, PendingFile> deferred;
+            public IList<Entry> entries;
+            public bool force;
+            public bool fullVerify;
+            public IList<Entry> work;
+
+            public dv()
+            {
+            }
+        }
+
+        private sealed class dw
+        {
+            public UpdateEngine.dv aip;
+            public int round;
+
+            public dw()
+            {
+            }
+
+            // The check after a round covers only that round's work, with the round's force.
+            public List<Entry> aiq() => aip.aio.PostVerify(aip.work, aip.force, aip.deferred);
+        }
+
+        private static Func<Entry, string> jr;
+
+        [System.Diagnostics.DebuggerStepThrough]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(UpdateEngine.dx))]
+        private Task<SyncOutcome> RunFiles(IList<Entry> entries, bool force, bool fullVerify, HashSet<string> forced)
+        {
+            UpdateEngine.dx machine = default;
+            machine.ait = this;
+            machine.entries = entries;
+            machine.force = force;
+            machine.fullVerify = fullVerify;
+            machine.forced = forced;
+            machine.ais = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<SyncOutcome>.Create();
+            machine.air = -1;
+            System.Runtime.CompilerServices.AsyncTaskMethodBuilder<SyncOutcome> builder = machine.ais;
+            builder.Start<dx>(ref machine);
+            return machine.ais.Task;
+        }
+
         private sealed class ec
         {
             public UpdateEngine.eb ajq;
@@ -258,7 +325,7 @@ namespace MivaBex
                             {
                             }
                             else goto L2;
-                            awaiter = scope.ajr.aje.Download(entry).GetAwaiter();
+                            awaiter = scope.ajr.aje.DownloadFile(entry).GetAwaiter();
                             if (awaiter.IsCompleted)
                             {
                                 goto L3;
@@ -332,6 +399,335 @@ namespace MivaBex
             public UpdateEngine.dy akn;
             private System.Runtime.CompilerServices.TaskAwaiter ako;
             private object akp;
+        }
+
+        private partial struct ee
+        {
+            void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
+            {
+                try
+                {
+                    bool runFinally = true;
+                    System.Runtime.CompilerServices.TaskAwaiter awaiter;
+                    System.Runtime.CompilerServices.TaskAwaiter empty;
+                    string partial;
+                    long resumed;
+                    switch (ajy)
+                    {
+                        case 0: goto L0;
+                        case 1:
+                        case 2:
+                        case 3:
+                        case 4: goto L2;
+                    }
+
+                    akh = false;
+                    akn = new UpdateEngine.dy();
+                    akn.aje = aka;
+                    akn.entries = entries;
+                    akn.force = force;
+                    akn.forced = forced;
+                    akn.deferred = deferred;
+                    akn.outcome = outcome;
+                    akn.changes = new List<Entry>();
+                    // Snapshots are keyed without regard to case, like the deferred and forced sets.
+                    akn.snapshots = new Dictionary<string, Change>(StringComparer.OrdinalIgnoreCase);
+                    // The scan reads and hashes files, so it runs on a worker thread.
+                    akj = new Action(akn.ajf);
+                    awaiter = Task.Run(akj).GetAwaiter();
+                    if (awaiter.IsCompleted)
+                    {
+                        goto L1;
+                    }
+
+                    ajy = 0;
+                    ako = awaiter;
+                    ajz.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ee>(ref awaiter, ref this);
+                    runFinally = false;
+                    return;
+                    L0:
+                    awaiter = ako;
+                    empty = default(System.Runtime.CompilerServices.TaskAwaiter);
+                    ako = empty;
+                    ajy = -1;
+                    L1:
+                    awaiter.GetResult();
+                    awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                    // Nothing to change ends the round, and the caller verifies.
+                    if (akn.changes.Count == 0) goto L20;
+                    outcome.Changes += akn.changes.Count;
+                    if (aka.host.GameRunning())
+                    {
+                        // Files of a live client are never rewritten: the update waits for the
+                        // game to close.
+                        outcome.WaitingForGame = true;
+                        akh = true;
+                        goto L20;
+                    }
+
+                    akn.ajg();
+                    akn.folder = Path.Combine(aka.root, ".mivabex-player", "backups", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+                    ClientPaths.NoLinks(akn.folder);
+                    Directory.CreateDirectory(akn.folder);
+                    akl = new Journal();
+                    akl.Root = aka.root;
+                    akl.Folder = akn.folder;
+                    akl.Id = Guid.NewGuid().ToString("N");
+                    akn.journal = akl;
+                    L2:
+                    try
+                    {
+                        switch (ajy)
+                        {
+                            case 1: goto L3;
+                            case 2: goto L6;
+                            case 3: goto L8;
+                            case 4: goto L11;
+                        }
+
+                        akk = new UpdateEngine.eb();
+                        akk.ajm = akn;
+                        akk.unique = new List<Entry>();
+                        akk.toApply = new List<Entry>();
+                        // Each distinct remote object downloads once; the first entry with a hash
+                        // stands for every path that shares it.
+                        akb = new HashSet<string>(StringComparer.Ordinal);
+                        foreach (Entry candidate in akn.changes)
+                        {
+                            if (akb.Add(candidate.Hash)) akk.unique.Add(candidate);
+                        }
+
+                        Interlocked.Exchange(ref aka.bytesDone, 0L);
+                        long totalBytes = 0L;
+                        foreach (Entry item in akk.unique) totalBytes += item.Size;
+                        Interlocked.Exchange(ref aka.bytesTotal, totalBytes);
+                        foreach (Entry item in akk.unique)
+                        {
+                            // Bytes of a download left over from an earlier run count toward
+                            // progress. A leftover longer than the file is not counted, and an
+                            // error while probing it is ignored.
+                            try
+                            {
+                                partial = aka.PartPath(item);
+                                if (File.Exists(partial))
+                                {
+                                    resumed = new FileInfo(partial).Length;
+                                    if (resumed <= item.Size) Interlocked.Add(ref aka.bytesDone, resumed);
+                                }
+                            }
+                            catch
+                            {
+                            }
+                        }
+
+                        aka.speedClock.Restart();
+                        // ajn reports every 500 ms, starting 500 ms in.
+                        aki = new TimerCallback(akk.ajn);
+                        akc = new Timer(aki, null, 500, 500);
+                        akf = new UpdateEngine.ec();
+                        akf.ajq = akk;
+                        akf.ajr = akn;
+                        // At most eight downloads run at once.
+                        akf.gate = new SemaphoreSlim(8);
+                        L3:
+                        try
+                        {
+                            if (ajy == 1) goto L4;
+                            ake = new Func<Entry, Task>(akf.ajs);
+                            akd = Enumerable.ToArray(Enumerable.Select(akk.unique, ake));
+                            awaiter = Task.WhenAll(akd).GetAwaiter();
+                            if (awaiter.IsCompleted)
+                            {
+                                goto L5;
+                            }
+
+                            ajy = 1;
+                            ako = awaiter;
+                            ajz.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ee>(ref awaiter, ref this);
+                            runFinally = false;
+                            return;
+                            L4:
+                            awaiter = ako;
+                            empty = default(System.Runtime.CompilerServices.TaskAwaiter);
+                            ako = empty;
+                            ajy = -1;
+                            L5:
+                            awaiter.GetResult();
+                            awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                        }
+                        finally
+                        {
+                            if (runFinally)
+                            {
+                                akc.Dispose();
+                                akf.gate.Dispose();
+                            }
+                        }
+
+                        aka.speedClock.Stop();
+                        aka.Trace("Downloaded " + akk.unique.Count + " object(s): " + aka.SpeedLine());
+                        // A game started while the objects were downloading waits; the parts stay
+                        // for a later run.
+                        if (aka.host.GameRunning())
+                        {
+                            outcome.WaitingForGame = true;
+                            akh = true;
+                            goto L20;
+                        }
+
+                        if (aka.host.Developer) throw new Exception("Developer sync was enabled. Updates are now owned by Shared Client Launcher.");
+                        aka.Report("Preparing game update", "Rechecking changed files before installation. Your account remains available.", 85, false);
+                        // ajo rechecks every change and writes the journal, on a worker thread.
+                        akm = new Action(akk.ajo);
+                        awaiter = Task.Run(akm).GetAwaiter();
+                        if (awaiter.IsCompleted)
+                        {
+                            goto L7;
+                        }
+
+                        ajy = 2;
+                        ako = awaiter;
+                        ajz.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ee>(ref awaiter, ref this);
+                        runFinally = false;
+                        return;
+                        L6:
+                        awaiter = ako;
+                        empty = default(System.Runtime.CompilerServices.TaskAwaiter);
+                        ako = empty;
+                        ajy = -1;
+                        L7:
+                        awaiter.GetResult();
+                        awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                        // When nothing passed the recheck, nothing is applied.
+                        if (akk.toApply.Count == 0) goto L20;
+                        akg = null;
+                        L8:
+                        try
+                        {
+                            if (ajy == 3) goto L9;
+                            awaiter = Task.Run(new Action(akk.ajp)).GetAwaiter();
+                            if (awaiter.IsCompleted)
+                            {
+                                goto L10;
+                            }
+
+                            ajy = 3;
+                            ako = awaiter;
+                            ajz.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ee>(ref awaiter, ref this);
+                            runFinally = false;
+                            return;
+                            L9:
+                            awaiter = ako;
+                            empty = default(System.Runtime.CompilerServices.TaskAwaiter);
+                            ako = empty;
+                            ajy = -1;
+                            L10:
+                            awaiter.GetResult();
+                            awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                        }
+                        catch (GameStartedException ex)
+                        {
+                            akg = ex;
+                            aka.Trace("Apply stopped: " + ex.Message);
+                        }
+                        catch (Exception ex)
+                        {
+                            akg = ex;
+                            aka.Trace("Apply failed: " + ex.GetType().Name + ": " + ex.Message);
+                        }
+
+                        if (akg == null)
+                        {
+                            // The apply finished: older rollback sets are pruned.
+                            aka.PruneBackups();
+                            goto L20;
+                        }
+
+                        L11:
+                        try
+                        {
+                            if (ajy == 4) goto L12;
+                            // The previous files are restored before anything else, since a game may
+                            // be about to start on the half-updated client.
+                            awaiter = Task.Run(new Action(aka.RestoreJournal)).GetAwaiter();
+                            if (awaiter.IsCompleted)
+                            {
+                                goto L13;
+                            }
+
+                            ajy = 4;
+                            ako = awaiter;
+                            ajz.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ee>(ref awaiter, ref this);
+                            runFinally = false;
+                            return;
+                            L12:
+                            awaiter = ako;
+                            empty = default(System.Runtime.CompilerServices.TaskAwaiter);
+                            ako = empty;
+                            ajy = -1;
+                            L13:
+                            awaiter.GetResult();
+                            awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                        }
+                        catch (GameStartedException ex)
+                        {
+                            // RestoreJournal refuses while a game runs; the journal stays and the
+                            // next check restores it once the game has closed.
+                            akg = ex;
+                            aka.Trace("Restore postponed: " + ex.Message);
+                        }
+
+                        if (akg is GameStartedException)
+                        {
+                            // A live client is never overwritten: the update waits, it is not
+                            // reported as a failure.
+                            outcome.WaitingForGame = true;
+                            akh = true;
+                            goto L20;
+                        }
+
+                        // The original stack trace is kept when the failure is rethrown after the
+                        // restore.
+                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(akg).Throw();
+                    }
+                    finally
+                    {
+                        // Empty rollback folders must not accumulate.
+                        if (runFinally) aka.DropIfNoBackups(akn.folder);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ajy = -2;
+                    ajz.SetException(ex);
+                    return;
+                }
+
+                L20: ;
+                ajy = -2;
+                ajz.SetResult(akh);
+            }
+
+            [System.Diagnostics.DebuggerHidden]
+            void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) => ajz.SetStateMachine(param0);
+        }
+
+        [System.Diagnostics.DebuggerStepThrough]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(UpdateEngine.ee))]
+        private Task<bool> RunRound(IList<Entry> entries, bool force, HashSet<string> forced, Dictionary<string, PendingFile> deferred, SyncOutcome outcome)
+        {
+            UpdateEngine.ee machine = default;
+            machine.aka = this;
+            machine.entries = entries;
+            machine.force = force;
+            machine.forced = forced;
+            machine.deferred = deferred;
+            machine.outcome = outcome;
+            machine.ajz = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool>.Create();
+            machine.ajy = -1;
+            System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool> builder = machine.ajz;
+            builder.Start<ee>(ref machine);
+            return machine.ajz.Task;
         }
 
         private sealed class dy
