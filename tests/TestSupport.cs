@@ -96,6 +96,28 @@ namespace MivaBex.Tests
             File.WriteAllText(Path("patch/revision.json"), new JavaScriptSerializer().Serialize(new { Revision = revision, ManifestSha256 = manifest, Feed = "latest", DeltaIndex = deltaIndex }));
         }
 
+        /// <summary>A delta index and one payload from one revision to the next, signed like the feed.</summary>
+        public void PublishDelta(long from, byte[] fromFeed, long to, byte[] toFeed, Dictionary<string, byte[]> changed)
+        {
+            string signedBy = Sha(Key.ExportParameters(false).Modulus);
+            var json = new JavaScriptSerializer();
+            byte[] payload = Envelope(json.Serialize(new
+            {
+                Format = 1, SignedBy = signedBy, Feed = "latest", From = from, To = to, FromManifest = Sha(fromFeed), ToManifest = Sha(toFeed),
+                Changed = changed.Select(kv => new { Path = kv.Key, Hash = Sha(kv.Value), Size = (long)kv.Value.Length }).ToArray(), Removed = new string[0]
+            }));
+            string name = from + "-" + to + ".json";
+            File.WriteAllBytes(Path("patch/deltas/" + name), payload);
+            File.WriteAllBytes(Path("patch/deltas/index.json"), Envelope(json.Serialize(new
+            {
+                SignedBy = signedBy,
+                From = new { Feed = "latest", Revision = from, ManifestSha256 = Sha(fromFeed) },
+                To = new { Feed = "latest", Revision = to, ManifestSha256 = Sha(toFeed) },
+                Deltas = new[] { new { From = from, To = to, FromManifestSha256 = Sha(fromFeed), ToManifestSha256 = Sha(toFeed), Path = name, Sha256 = Sha(payload), Size = (long)payload.Length } }
+            })));
+            WriteProbe(to, Sha(toFeed), "patch/deltas/index.json");
+        }
+
         public string Path(string relative)
         {
             string p = System.IO.Path.Combine(Folder, relative.Replace('/', System.IO.Path.DirectorySeparatorChar));
