@@ -52,7 +52,17 @@ namespace MivaBex.Tests
             foreach (Control c in parent.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
         }
         public void Click(string text) { var button = (Button)Find(text); On(() => button.PerformClick()); }
-        public string Log { get { string log = Path.Combine(Data.Path, "MuBeyond", "player", "launcher.log"); return File.Exists(log) ? File.ReadAllText(log) : ""; } }
+        // Read with the log open for writing too: under Mono a read that shares only reading
+        // makes the launcher's own append of that moment fail, and the line is lost.
+        public string Log
+        {
+            get
+            {
+                string log = Path.Combine(Data.Path, "MuBeyond", "player", "launcher.log");
+                if (!File.Exists(log)) return "";
+                using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))) return reader.ReadToEnd();
+            }
+        }
 
         public void WaitFor(Func<bool> condition, string what)
         {
