@@ -152,7 +152,15 @@ namespace MivaBex {
         }
         // Advances the hover ease; reports whether a repaint is still needed.
         public bool Step() {
-            double now = clock.Elapsed.TotalSeconds;
+            float v = Ease(blend, hover, clock.Elapsed.TotalSeconds, ref lastStep);
+            bool changed = v != blend;
+            blend = v;
+            // A selected tab keeps asking for repaints so the underline sweep stays animated.
+            return changed || Selected;
+        }
+        // One step of a hover ease toward 1 while hovered and 0 after, from the clock reading
+        // lastStep to now; FrostButton eases its hoverBlend with it too.
+        internal static float Ease(float blend, bool hover, double now, ref double lastStep) {
             // The clamp to 0.1 s stops a long gap between calls from jumping the blend straight to
             // its target.
             double dt = Math.Max(0.0, Math.Min(0.1, now - lastStep));
@@ -163,10 +171,7 @@ namespace MivaBex {
             float v = blend + (target - blend) * (float)(1.0 - Math.Exp(-8.0 * dt));
             // Snaps the last 2% so the ease ends and Step can report that it has settled.
             if (Math.Abs(v - target) < 0.02f) v = target;
-            bool changed = v != blend;
-            blend = v;
-            // A selected tab keeps asking for repaints so the underline sweep stays animated.
-            return changed || Selected;
+            return v;
         }
         protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }
         protected override void OnMouseLeave(EventArgs e) { hover = false; pressed = false; Invalidate(); base.OnMouseLeave(e); }

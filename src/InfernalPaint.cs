@@ -20,7 +20,7 @@ namespace MivaBex
         private double lastStep;
         private bool selected;
         protected internal bool hover, pressed;
-        // Eases toward 1 while hovered and toward 0 after, at the rate InfernalTab.Step uses.
+        // Eases toward 1 while hovered and toward 0 after, through InfernalTab.Ease.
         protected internal float hoverBlend;
 
         // Chrome draws the gradient face with its rim; without it the face is flat.
@@ -45,14 +45,8 @@ namespace MivaBex
             Cursor = Cursors.Hand;
             ease.Tick += (s, a) =>
             {
-                double now = clock.Elapsed.TotalSeconds;
-                double dt = Math.Max(0.0, Math.Min(0.1, now - lastStep));
-                lastStep = now;
-                float target = hover ? 1f : 0f;
-                float v = hoverBlend + (target - hoverBlend) * (float)(1.0 - Math.Exp(-8.0 * dt));
-                if (Math.Abs(v - target) < 0.02f) v = target;
-                hoverBlend = v;
-                if (v == target) ease.Stop();
+                hoverBlend = InfernalTab.Ease(hoverBlend, hover, clock.Elapsed.TotalSeconds, ref lastStep);
+                if (hoverBlend == (hover ? 1f : 0f)) ease.Stop();
                 Invalidate();
             };
         }
