@@ -329,12 +329,14 @@ namespace MivaBex
             catch (Exception ex) { error = ex.Message; Trace("Update check failed: " + ex); }
             finally { checking = false; }
 
-            string title, failure = null;
+            string title, detail = r != null ? r.Detail : error + " It retries automatically; PLAY stays available.", failure = null;
             bool canPlay = true;
             if (r == null) { title = "Update check failed"; failure = error; }
             else if (r.Status == UpdateStatus.Ready) title = "Ready to play";
             else if (r.Status == UpdateStatus.WaitingForGame) { title = "Update waiting"; canPlay = false; }
             else if (r.Status == UpdateStatus.Retry) { title = "Update retrying"; failure = r.Mode + ": " + r.Detail; }
+            // The shared client is behind in developer mode: nothing failed, and HandleDeveloper has said why.
+            else if (r.Mode == "developer") { title = statusTitle.Text; detail = statusDetail.Text; canPlay = false; }
             else { title = "Client not ready"; canPlay = false; failure = r.Mode + ": " + r.Detail; }
             if (failure == null) failures = 0;
             else
@@ -344,7 +346,7 @@ namespace MivaBex
                 if (failure == lastFailure) { engine.HealNext = true; Trace("Repeated identical failure; next check is a self-heal check"); }
             }
             lastFailure = failure;
-            Report(title, r != null ? r.Detail : error + " It retries automatically; PLAY stays available.", r != null && r.Status == UpdateStatus.Ready ? 100 : 0, canPlay);
+            Report(title, detail, r != null && r.Status == UpdateStatus.Ready ? 100 : 0, canPlay);
             if (r != null)
                 Trace("Check " + (force ? "(forced) " : "") + "status=" + r.Status + " mode=" + r.Mode + " revision=" + r.Revision + " changed=" + r.Changed + " healed=" + r.Healed + " pending=" + r.Pending + " ms=" + r.ElapsedMs);
             if (r != null && r.Status == UpdateStatus.Ready && r.Changed > 0) Toast("Update installed", r.Detail);

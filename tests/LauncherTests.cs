@@ -32,6 +32,10 @@ namespace MivaBex.Tests
                 try
                 {
                     Window = new Launcher();
+                    // Mono's Windows Forms context posts through one control, made on the first thread
+                    // that made a control, maybe a test's that pumps no messages: this window's awaits
+                    // come back through the window itself.
+                    typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, Window);
                     Window.Shown += delegate { shown.Set(); };
                     Application.Run(Window);
                 }
@@ -177,6 +181,40 @@ namespace MivaBex.Tests
             Assert.False(app.On(() => app.Window.HandleDeveloper(new Feed { Revision = 7 }).Result));
             app.Window.SaveRevision(7);
             Assert.True(app.On(() => app.Window.HandleDeveloper(new Feed { Revision = 7 }).Result));
+
+            // Checks while the shared client is behind keep HandleDeveloper's reason and count as no failure.
+            using (var dir = new TempDir())
+            {
+                var pub = new Publisher(dir.Sub("server"));
+                pub.Publish(4, Publisher.Client("a"));
+                var engine = new UpdateEngine(app.Window, dir.Sub("local"), dir.Sub("client"), FolderHandler.Origin, pub.PublicKey, new System.Net.Http.HttpClient(new FolderHandler(pub.Folder)), new[] { "main.exe", "1 - Start Game.exe" });
+                Func<string, FieldInfo> field = name => typeof(Launcher).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+                object[] saved = { field("engine").GetValue(app.Window), field("originError").GetValue(app.Window) };
+                app.Window.SaveRevision(2);
+                field("engine").SetValue(app.Window, engine);
+                field("originError").SetValue(app.Window, null);
+                field("<Developer>k__BackingField").SetValue(app.Window, true);
+                try
+                {
+                    for (int i = 1; i <= 2; i++)
+                    {
+                        app.Click("CHECK FILES");
+                        app.WaitFor(() => app.Log.Split('\n').Count(l => l.Contains("mode=developer")) >= i, "developer check " + i);
+                    }
+                    Assert.NotNull(app.Find("Developer client"));
+                    Assert.NotNull(app.Find("Shared client at revision 2, published 4. Update the shared client to play."));
+                    Control play = app.Find("PLAY");
+                    Assert.False(app.On(() => play.Enabled));
+                    Assert.DoesNotContain("Repeated identical failure", app.Log);
+                }
+                finally
+                {
+                    app.On(() => ((System.Windows.Forms.Timer)field("poll").GetValue(app.Window)).Stop());
+                    field("engine").SetValue(app.Window, saved[0]);
+                    field("originError").SetValue(app.Window, saved[1]);
+                    field("<Developer>k__BackingField").SetValue(app.Window, false);
+                }
+            }
         }
 
         [Fact]
