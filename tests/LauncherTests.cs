@@ -183,11 +183,10 @@ namespace MivaBex.Tests
             Assert.True(app.On(() => app.Window.HandleDeveloper(new Feed { Revision = 7 }).Result));
 
             // Checks while the shared client is behind keep HandleDeveloper's reason and count as no failure.
-            using (var dir = new TempDir())
+            using (var rig = new Rig())
             {
-                var pub = new Publisher(dir.Sub("server"));
-                pub.Publish(4, Publisher.Client("a"));
-                var engine = new UpdateEngine(app.Window, dir.Sub("local"), dir.Sub("client"), FolderHandler.Origin, pub.PublicKey, new System.Net.Http.HttpClient(new FolderHandler(pub.Folder)), new[] { "main.exe", "1 - Start Game.exe" });
+                rig.Pub.Publish(4, Publisher.Client("a"));
+                var engine = new UpdateEngine(app.Window, rig.Local, rig.Root, FolderHandler.Origin, rig.Pub.PublicKey, new System.Net.Http.HttpClient(rig.Handler), new[] { "main.exe", "1 - Start Game.exe" });
                 Func<string, FieldInfo> field = name => typeof(Launcher).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
                 object[] saved = { field("engine").GetValue(app.Window), field("originError").GetValue(app.Window) };
                 app.Window.SaveRevision(2);
