@@ -124,6 +124,9 @@ namespace MivaBex
                         try
                         {
                             string partial = PartPath(entry);
+                            // Leftover bytes counted at the start are rewritten below, so only the
+                            // rest of the size is added once the file is written.
+                            long counted = File.Exists(partial) && new FileInfo(partial).Length <= entry.Size ? new FileInfo(partial).Length : 0;
                             // There are at most three attempts, with 2 seconds between them. The
                             // third failure escapes and faults the whole WhenAll.
                             for (int attempt = 1; ; attempt++)
@@ -160,7 +163,7 @@ namespace MivaBex
                                     {
                                         file.Write(bytes, 0, bytes.Length);
                                     }
-                                    Interlocked.Add(ref bytesDone, entry.Size);
+                                    Interlocked.Add(ref bytesDone, entry.Size - counted);
                                     Interlocked.Increment(ref done);
                                     Trace(entry.Path + " (" + (entry.Size / 1048576.0).ToString("0.0", Inv) + " MB, " + SpeedLine() + ")");
                                     break;
@@ -198,6 +201,8 @@ namespace MivaBex
                     // A path seen again is judged by comparing its effective policy with the one
                     // recorded the first time, not by rehashing.
                     Dictionary<string, string> claimed = new Dictionary<string, string>(StringComparer.Ordinal);
+                    // Entries that share a hash share one part file; the last of them removes it.
+                    Dictionary<string, Entry> lastWithHash = changes.GroupBy(e => e.Hash, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Last(), StringComparer.Ordinal);
                     foreach (Entry entry in changes)
                     {
                         string part = PartPath(entry);
@@ -231,9 +236,9 @@ namespace MivaBex
                             if (apply) AddStaged(toApply, entry, reg);
                             claimed[entry.Path] = SyncPolicy.Effective(entry);
                         }
-                        // The part file is removed whether or not it was staged, and a failed
-                        // delete is ignored.
-                        try { File.Delete(part); } catch { }
+                        // The part file is removed whether or not it was staged, once no later
+                        // entry needs it, and a failed delete is ignored.
+                        if (lastWithHash[entry.Hash] == entry) try { File.Delete(part); } catch { }
                     }
                 });
                 // When nothing passed the checks, nothing is applied and the caller sees no

@@ -49,7 +49,7 @@ var tasks=needed.Select(async e=>{await gate.WaitAsync();try{await PreFetchOne(e
 await Task.WhenAll(tasks);}
 // The revision counts as prepared only when every queued object is ready; a capped or partly
 // failed run is tried again later.
-if(ok==needed.Count)preparedRevision=feed.Revision;
+if(ok==needed.Count&&bytes<=PreDownloadMaxBytes)preparedRevision=feed.Revision;
 Trace("Pre-download: revision "+feed.Revision+" ready "+ok+" / "+needed.Count+" object(s)");return ok;}
 async Task PreFetchOne(Entry e){
 string part=PartPath(e);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -176,6 +177,23 @@ namespace MivaBex.Tests
                 rig.Pub.Publish(2, next, name: "next");
                 Assert.Equal(1, await rig.Engine.PreDownload());
                 Assert.True(File.Exists(Path.Combine(rig.Local, "parts", Publisher.Sha(next["Data/Item3/file30.bmd"]) + ".part")));
+            }
+        }
+
+        [Fact]
+        public async Task SyncAsyncInstallsTwoChangedPathsThatShareOneObject()
+        {
+            using (var rig = new Rig())
+            {
+                var entries = new List<Entry>();
+                foreach (string path in new[] { "Data/Item0/same0.bmd", "Data/Item1/same1.bmd" })
+                {
+                    File.WriteAllText(rig.Pub.Path(path), "same");
+                    entries.Add(new Entry { Path = path, Hash = Publisher.Sha(Encoding.UTF8.GetBytes("same")), Size = 4 });
+                }
+                await rig.Engine.SyncAsync(entries, false, null, new Dictionary<string, PendingFile>(), new SyncOutcome());
+                Assert.Equal("same", rig.Read("Data/Item0/same0.bmd"));
+                Assert.Equal("same", rig.Read("Data/Item1/same1.bmd"));
             }
         }
 
