@@ -126,7 +126,8 @@ namespace MivaBex
                             string partial = PartPath(entry);
                             // Leftover bytes counted at the start are rewritten below, so only the
                             // rest of the size is added once the file is written.
-                            long counted = File.Exists(partial) && new FileInfo(partial).Length <= entry.Size ? new FileInfo(partial).Length : 0;
+                            FileInfo leftover = new FileInfo(partial);
+                            long counted = leftover.Exists && leftover.Length <= entry.Size ? leftover.Length : 0;
                             // There are at most three attempts, with 2 seconds between them. The
                             // third failure escapes and faults the whole WhenAll.
                             for (int attempt = 1; ; attempt++)
