@@ -65,15 +65,11 @@ namespace MivaBex
                     return;
                     L1:
                     roundAwaiter = ajb;
-                    System.Runtime.CompilerServices.TaskAwaiter<bool> emptyRound;
-                    emptyRound = default(System.Runtime.CompilerServices.TaskAwaiter<bool>);
-                    ajb = emptyRound;
+                    ajb = default(System.Runtime.CompilerServices.TaskAwaiter<bool>);
                     air = -1;
                     L2:
-                    bool roundResult = roundAwaiter.GetResult();
+                    aiw = roundAwaiter.GetResult();
                     roundAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter<bool>);
-                    bool finished = roundResult;
-                    aiw = finished;
                     if (aiw)
                     {
                         result = aiu;
@@ -94,22 +90,18 @@ namespace MivaBex
                     return;
                     L3:
                     checkAwaiter = ajd;
-                    System.Runtime.CompilerServices.TaskAwaiter<List<Entry>> emptyCheck;
-                    emptyCheck = default(System.Runtime.CompilerServices.TaskAwaiter<List<Entry>>);
-                    ajd = emptyCheck;
+                    ajd = default(System.Runtime.CompilerServices.TaskAwaiter<List<Entry>>);
                     air = -1;
                     L4:
-                    List<Entry> checkResult = checkAwaiter.GetResult();
+                    aix = checkAwaiter.GetResult();
                     checkAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter<List<Entry>>);
-                    List<Entry> mismatched = checkResult;
-                    aix = mismatched;
                     // An empty verification result ends the loop successfully, and all deferred
                     // files go into Pending.
                     if (aix.Count == 0) goto L10;
                     List<Entry>.Enumerator enumerator;
                     // Once MaxRepairRounds is reached, files still mismatching are deferred
                     // instead of repaired again. Files already deferred keep their first reason.
-                    if (!(aiz.round < UpdateEngine.MaxRepairRounds))
+                    if (aiz.round >= UpdateEngine.MaxRepairRounds)
                     {
                         enumerator = aix.GetEnumerator();
                         try
@@ -129,20 +121,15 @@ namespace MivaBex
                         goto L10;
                     }
 
-                    UpdateEngine engine = ait;
                     object[] parts = new object[6];
                     parts[0] = "H5 post-install verification found ";
                     parts[1] = aix.Count;
                     parts[2] = " mismatching file(s); repair round ";
                     parts[3] = (aiz.round + 1);
                     parts[4] = ": ";
-                    object[] message = parts;
-                    int slot = 5;
-                    string separator = ", ";
-                    System.Collections.Generic.IEnumerable<Entry> sample = System.Linq.Enumerable.Take<Entry>(aix, 5);
                     if (UpdateEngine.jr == null) UpdateEngine.jr = new Func<Entry, string>((Entry x) => x.Path);
-                    message[slot] = string.Join(separator, System.Linq.Enumerable.Select<Entry, string>(sample, UpdateEngine.jr));
-                    engine.Trace(string.Concat(parts));
+                    parts[5] = string.Join(", ", System.Linq.Enumerable.Select<Entry, string>(System.Linq.Enumerable.Take<Entry>(aix, 5), UpdateEngine.jr));
+                    ait.Trace(string.Concat(parts));
                     enumerator = aix.GetEnumerator();
                     try
                     {
@@ -247,8 +234,7 @@ namespace MivaBex
             machine.forced = forced;
             machine.ais = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<SyncOutcome>.Create();
             machine.air = -1;
-            System.Runtime.CompilerServices.AsyncTaskMethodBuilder<SyncOutcome> builder = machine.ais;
-            builder.Start<dx>(ref machine);
+            machine.ais.Start<dx>(ref machine);
             return machine.ais.Task;
         }
 
@@ -270,8 +256,7 @@ namespace MivaBex
                 machine.entry = entry;
                 machine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
                 machine.state = -1;
-                System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder = machine.builder;
-                builder.Start<DownloadMachine>(ref machine);
+                machine.builder.Start<DownloadMachine>(ref machine);
                 return machine.builder.Task;
             }
 
@@ -289,7 +274,6 @@ namespace MivaBex
                     try
                     {
                         bool runFinally = true;
-                        int current;
                         System.Runtime.CompilerServices.TaskAwaiter awaiter;
                         switch (state)
                         {
@@ -310,9 +294,7 @@ namespace MivaBex
                         }
 
                         awaiter = pendingAwaiter;
-                        System.Runtime.CompilerServices.TaskAwaiter empty;
-                        empty = default(System.Runtime.CompilerServices.TaskAwaiter);
-                        pendingAwaiter = empty;
+                        pendingAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
                         state = -1;
                         L0:
                         awaiter.GetResult();
@@ -320,11 +302,7 @@ namespace MivaBex
                         L1:
                         try
                         {
-                            current = state;
-                            if (current != 1)
-                            {
-                            }
-                            else goto L2;
+                            if (state == 1) goto L2;
                             awaiter = scope.ajr.aje.DownloadFile(entry).GetAwaiter();
                             if (awaiter.IsCompleted)
                             {
@@ -338,8 +316,7 @@ namespace MivaBex
                             return;
                             L2:
                             awaiter = pendingAwaiter;
-                            empty = default(System.Runtime.CompilerServices.TaskAwaiter);
-                            pendingAwaiter = empty;
+                            pendingAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
                             state = -1;
                             L3:
                             awaiter.GetResult();
@@ -409,7 +386,6 @@ namespace MivaBex
                 {
                     bool runFinally = true;
                     System.Runtime.CompilerServices.TaskAwaiter awaiter;
-                    System.Runtime.CompilerServices.TaskAwaiter empty;
                     string partial;
                     long resumed;
                     switch (ajy)
@@ -447,8 +423,7 @@ namespace MivaBex
                     return;
                     L0:
                     awaiter = ako;
-                    empty = default(System.Runtime.CompilerServices.TaskAwaiter);
-                    ako = empty;
+                    ako = default(System.Runtime.CompilerServices.TaskAwaiter);
                     ajy = -1;
                     L1:
                     awaiter.GetResult();
@@ -548,8 +523,7 @@ namespace MivaBex
                             return;
                             L4:
                             awaiter = ako;
-                            empty = default(System.Runtime.CompilerServices.TaskAwaiter);
-                            ako = empty;
+                            ako = default(System.Runtime.CompilerServices.TaskAwaiter);
                             ajy = -1;
                             L5:
                             awaiter.GetResult();
@@ -592,8 +566,7 @@ namespace MivaBex
                         return;
                         L6:
                         awaiter = ako;
-                        empty = default(System.Runtime.CompilerServices.TaskAwaiter);
-                        ako = empty;
+                        ako = default(System.Runtime.CompilerServices.TaskAwaiter);
                         ajy = -1;
                         L7:
                         awaiter.GetResult();
@@ -618,8 +591,7 @@ namespace MivaBex
                             return;
                             L9:
                             awaiter = ako;
-                            empty = default(System.Runtime.CompilerServices.TaskAwaiter);
-                            ako = empty;
+                            ako = default(System.Runtime.CompilerServices.TaskAwaiter);
                             ajy = -1;
                             L10:
                             awaiter.GetResult();
@@ -662,8 +634,7 @@ namespace MivaBex
                             return;
                             L12:
                             awaiter = ako;
-                            empty = default(System.Runtime.CompilerServices.TaskAwaiter);
-                            ako = empty;
+                            ako = default(System.Runtime.CompilerServices.TaskAwaiter);
                             ajy = -1;
                             L13:
                             awaiter.GetResult();
@@ -725,8 +696,7 @@ namespace MivaBex
             machine.outcome = outcome;
             machine.ajz = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool>.Create();
             machine.ajy = -1;
-            System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool> builder = machine.ajz;
-            builder.Start<ee>(ref machine);
+            machine.ajz.Start<ee>(ref machine);
             return machine.ajz.Task;
         }
 
@@ -757,7 +727,6 @@ namespace MivaBex
                 FileStamp stamp;
                 bool isForced;
                 FileInfo info;
-                long length;
                 dy.HashScope hashing = new dy.HashScope();
                 hashing.owner = this;
                 scanned = 0;
@@ -771,10 +740,7 @@ namespace MivaBex
                 {
                     entry = item;
                     scanned++;
-                    if (ClientPaths.IsUserLocalPath(entry.Path) || deferred.ContainsKey(entry.Path))
-                    {
-                    }
-                    else
+                    if (!ClientPaths.IsUserLocalPath(entry.Path) && !deferred.ContainsKey(entry.Path))
                     {
                         target = aje.ScanTarget(entry.Path);
                         isForced = forced.Contains(entry.Path);
@@ -828,11 +794,10 @@ namespace MivaBex
                             else
                             {
                                 info = new FileInfo(target);
-                                length = info.Length;
                                 // Without a stamp, a size difference already proves a change, so
                                 // hashing is skipped. Before stays null because the old hash is
                                 // unknown.
-                                if (!(length == entry.Size))
+                                if (info.Length != entry.Size)
                                 {
                                     snapshots[entry.Path] = new Change { Path = entry.Path, Existed = true, Before = null, After = entry.Hash };
                                     changes.Add(entry);
@@ -850,11 +815,10 @@ namespace MivaBex
                 hashing.hashResults = new ConcurrentDictionary<string, FileStamp>(StringComparer.OrdinalIgnoreCase);
                 hashing.hashDeferred = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 hashing.hashErrors = new ConcurrentQueue<Exception>();
-                List<Entry> pending = toHash;
                 ParallelOptions options = new ParallelOptions();
                 // At least two workers are used, even on a single core.
                 options.MaxDegreeOfParallelism = Math.Max(2, Environment.ProcessorCount);
-                Parallel.ForEach(pending, options, new Action<Entry>(hashing.HashOne));
+                Parallel.ForEach(toHash, options, new Action<Entry>(hashing.HashOne));
                 // Only the first non-transient hashing error is rethrown, and only after all
                 // hashing has finished. Transient errors defer the file instead.
                 if (hashing.hashErrors.TryDequeue(out var error)) throw error;
@@ -898,18 +862,13 @@ namespace MivaBex
 
                 public void HashOne(Entry entry)
                 {
-                    Func<FileStamp> factory = null;
                     HashItem item = new HashItem();
                     item.scope = this;
                     item.owner = owner;
                     item.entry = entry;
                     try
                     {
-                        ConcurrentDictionary<string, FileStamp> results = hashResults;
-                        string path = item.entry.Path;
-                        UpdateEngine engine = owner.aje;
-                        if (factory == null) factory = new Func<FileStamp>(item.Stamp);
-                        results[path] = engine.WithRetry<FileStamp>(factory, item.entry.Path);
+                        hashResults[item.entry.Path] = owner.aje.WithRetry<FileStamp>(new Func<FileStamp>(item.Stamp), item.entry.Path);
                     }
                     catch (Exception ex)
                     {
@@ -960,10 +919,7 @@ namespace MivaBex
                 ReconcileState state;
                 foreach (Entry entry in ajm.changes)
                 {
-                    if (ClientPaths.IsUserLocalPath(entry.Path))
-                    {
-                    }
-                    else
+                    if (!ClientPaths.IsUserLocalPath(entry.Path))
                     {
                         change = ajm.snapshots[entry.Path];
                         state = ajm.aje.Reconcile(entry, change, out reason);
@@ -1110,12 +1066,12 @@ namespace MivaBex
                                         // Before. If any of these fails, the replace may have
                                         // partly happened, so the error is rethrown instead of
                                         // retrying over a changed state.
-                                        if (!File.Exists(target) || !File.Exists(temp) || File.Exists(backup) || !(ClientPaths.Hash(target) == change.Before)) throw;
+                                        if (!File.Exists(target) || !File.Exists(temp) || File.Exists(backup) || ClientPaths.Hash(target) != change.Before) throw;
                                         lockError = ex.Message;
                                         // With RetryAttempts attempts, the last failure leaves
                                         // lockError set and the loop ends without sleeping. The
                                         // file is then deferred, not failed.
-                                        if (!(attempt + 1 < UpdateEngine.RetryAttempts))
+                                        if (attempt + 1 >= UpdateEngine.RetryAttempts)
                                         {
                                             break;
                                         }
@@ -1136,7 +1092,6 @@ namespace MivaBex
                                     change.Attempted = false;
                                     progress.Record(index, change);
                                     ajm.deferred[entry.Path] = ajm.aje.Pend(entry, "in use by another process: " + lockError);
-                                    UpdateEngine engine = ajm.aje;
                                     object[] parts = new object[7];
                                     parts[0] = "H3 deferred locked file after ";
                                     parts[1] = UpdateEngine.RetryAttempts;
@@ -1145,7 +1100,7 @@ namespace MivaBex
                                     parts[4] = " (";
                                     parts[5] = lockError;
                                     parts[6] = ")";
-                                    engine.Trace(string.Concat(parts));
+                                    ajm.aje.Trace(string.Concat(parts));
                                     continue;
                                 }
 
@@ -1178,7 +1133,6 @@ namespace MivaBex
                         // gives 85 + 7 = 92.
                         if (toApply.Count < 200 || applied % 10 == 0 || index == toApply.Count - 1)
                         {
-                            UpdateEngine engine = ajm.aje;
                             object[] parts = new object[11];
                             parts[0] = "Applying ";
                             parts[1] = (index + 1);
@@ -1191,7 +1145,7 @@ namespace MivaBex
                             parts[8] = " MB (";
                             parts[9] = Math.Min(100L, appliedBytes * 100L / Math.Max(1L, totalBytes));
                             parts[10] = "%)";
-                            engine.Report(string.Concat(parts), entry.Path, 85 + (int)Math.Min(14L, appliedBytes * 14L / Math.Max(1L, totalBytes)), false);
+                            ajm.aje.Report(string.Concat(parts), entry.Path, 85 + (int)Math.Min(14L, appliedBytes * 14L / Math.Max(1L, totalBytes)), false);
                         }
 
                         // Progress is synced before the journal is rewritten, and only then is the
