@@ -54,11 +54,11 @@ namespace MivaBex
             // Example: failures 3 gives 60000 << 2 = 240000 ms before jitter. The shift is capped
             // at 10 and the product is worked out in long, so any failure count stays bounded and
             // cannot overflow. MaxMs then clamps the result to 900000.
-            long doubled = failures <= 0 ? BaseMs : Math.Min((long)MaxMs, (long)BaseMs << Math.Min(failures - 1, 10));
+            long doubled = failures <= 0 ? BaseMs : Math.Min(MaxMs, (long)BaseMs << Math.Min(failures - 1, 10));
             long delay = doubled + jitter;
             // The final clamp keeps the delay between 40 s and 15 min. At failures 0 with jitter
             // -20000 the delay is exactly MinMs. At the cap, positive jitter is cut back to MaxMs.
-            return (int)Math.Max((long)MinMs, Math.Min((long)MaxMs, delay));
+            return (int)Math.Max(MinMs, Math.Min(MaxMs, delay));
         }
     }
 

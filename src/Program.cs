@@ -74,13 +74,12 @@ namespace MivaBex
             // The Local prefix limits single-instance checking to the current session.
             using (var mutex = new Mutex(true, @"Local\MivaBexPlayerLauncher", out bool ownsInstance))
             {
-                var rollbackMutex = mutex;
                 // During a rollback the child follows immediately and briefly races the
                 // old process's mutex release. Wait for it instead of silently exiting.
                 if (!ownsInstance && Environment.GetEnvironmentVariable("MU_BEYOND_ROLLBACK") == "1") {
                     // An abandoned mutex still grants ownership, so a previous launcher that
                     // crashed still counts as released.
-                    try { ownsInstance = rollbackMutex.WaitOne(5000); } catch (AbandonedMutexException) { ownsInstance = true; }
+                    try { ownsInstance = mutex.WaitOne(5000); } catch (AbandonedMutexException) { ownsInstance = true; }
                 }
                 if (!ownsInstance) {
                     Launcher.BringExistingToFront();
