@@ -11,7 +11,7 @@ namespace MivaBex
 {
     public sealed partial class UpdateEngine
     {
-        private partial struct dx : System.Runtime.CompilerServices.IAsyncStateMachine
+        private partial struct RunFilesMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
             void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
             {
@@ -21,95 +21,95 @@ namespace MivaBex
                 try
                 {
                     runFinally = true;
-                    switch (air)
+                    switch (state)
                     {
                         case 0: goto L1;
                         case 1: goto L3;
                     }
 
-                    aja = new UpdateEngine.dv();
-                    aja.entries = entries;
-                    aja.force = force;
-                    aja.fullVerify = fullVerify;
-                    aja.aio = ait;
-                    aiu = new SyncOutcome();
+                    files = new UpdateEngine.FilesScope();
+                    files.entries = entries;
+                    files.force = force;
+                    files.fullVerify = fullVerify;
+                    files.engine = engine;
+                    outcome = new SyncOutcome();
                     // Deferred paths and forced paths compare case-insensitively to match Windows
                     // file names. The forced set is copied, so adding paths during repair leaves
                     // the caller's set alone.
-                    aja.deferred = new Dictionary<string, PendingFile>(StringComparer.OrdinalIgnoreCase);
-                    aja.work = aja.entries;
+                    files.deferred = new Dictionary<string, PendingFile>(StringComparer.OrdinalIgnoreCase);
+                    files.work = files.entries;
                     HashSet<string> seed = forced;
                     if (seed == null)
                     {
                         seed = new HashSet<string>();
                     }
 
-                    aiv = new HashSet<string>(seed, StringComparer.OrdinalIgnoreCase);
-                    aiy = null;
-                    aiz = new UpdateEngine.dw();
-                    aiz.aip = aja;
-                    aiz.round = 1;
+                    forcedPaths = new HashSet<string>(seed, StringComparer.OrdinalIgnoreCase);
+                    verifyWork = null;
+                    repair = new UpdateEngine.RepairScope();
+                    repair.files = files;
+                    repair.round = 1;
                     goto L9;
                     L0:
-                    aiu.Rounds = aiz.round;
-                    System.Runtime.CompilerServices.TaskAwaiter<bool> roundAwaiter = ait.RunRound(aja.work, aja.force, aiv, aja.deferred, aiu).GetAwaiter();
+                    outcome.Rounds = repair.round;
+                    System.Runtime.CompilerServices.TaskAwaiter<bool> roundAwaiter = engine.RunRound(files.work, files.force, forcedPaths, files.deferred, outcome).GetAwaiter();
                     if (roundAwaiter.IsCompleted)
                     {
                         goto L2;
                     }
 
-                    air = 0;
-                    ajb = roundAwaiter;
-                    ais.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<bool>, UpdateEngine.dx>(ref roundAwaiter, ref this);
+                    state = 0;
+                    pendingRound = roundAwaiter;
+                    builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<bool>, UpdateEngine.RunFilesMachine>(ref roundAwaiter, ref this);
                     runFinally = false;
                     return;
                     L1:
-                    roundAwaiter = ajb;
-                    ajb = default(System.Runtime.CompilerServices.TaskAwaiter<bool>);
-                    air = -1;
+                    roundAwaiter = pendingRound;
+                    pendingRound = default(System.Runtime.CompilerServices.TaskAwaiter<bool>);
+                    state = -1;
                     L2:
-                    aiw = roundAwaiter.GetResult();
+                    finished = roundAwaiter.GetResult();
                     roundAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter<bool>);
-                    if (aiw)
+                    if (finished)
                     {
-                        result = aiu;
+                        result = outcome;
                         goto L11;
                     }
 
-                    if (aiy == null) aiy = new Func<List<Entry>>(aiz.aiq);
-                    System.Runtime.CompilerServices.TaskAwaiter<List<Entry>> checkAwaiter = Task.Run(aiy).GetAwaiter();
+                    if (verifyWork == null) verifyWork = new Func<List<Entry>>(repair.VerifyWork);
+                    System.Runtime.CompilerServices.TaskAwaiter<List<Entry>> checkAwaiter = Task.Run(verifyWork).GetAwaiter();
                     if (checkAwaiter.IsCompleted)
                     {
                         goto L4;
                     }
 
-                    air = 1;
-                    ajd = checkAwaiter;
-                    ais.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<List<Entry>>, UpdateEngine.dx>(ref checkAwaiter, ref this);
+                    state = 1;
+                    pendingCheck = checkAwaiter;
+                    builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<List<Entry>>, UpdateEngine.RunFilesMachine>(ref checkAwaiter, ref this);
                     runFinally = false;
                     return;
                     L3:
-                    checkAwaiter = ajd;
-                    ajd = default(System.Runtime.CompilerServices.TaskAwaiter<List<Entry>>);
-                    air = -1;
+                    checkAwaiter = pendingCheck;
+                    pendingCheck = default(System.Runtime.CompilerServices.TaskAwaiter<List<Entry>>);
+                    state = -1;
                     L4:
-                    aix = checkAwaiter.GetResult();
+                    mismatched = checkAwaiter.GetResult();
                     checkAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter<List<Entry>>);
                     // An empty verification result ends the loop successfully, and all deferred
                     // files go into Pending.
-                    if (aix.Count == 0) goto L10;
+                    if (mismatched.Count == 0) goto L10;
                     List<Entry>.Enumerator enumerator;
                     // Once MaxRepairRounds is reached, files still mismatching are deferred
                     // instead of repaired again. Files already deferred keep their first reason.
-                    if (aiz.round >= UpdateEngine.MaxRepairRounds)
+                    if (repair.round >= UpdateEngine.MaxRepairRounds)
                     {
-                        enumerator = aix.GetEnumerator();
+                        enumerator = mismatched.GetEnumerator();
                         try
                         {
                             while (enumerator.MoveNext())
                             {
                                 entry = enumerator.Current;
-                                if (!aja.deferred.ContainsKey(entry.Path)) aja.deferred[entry.Path] = ait.Pend(entry, "still changing after " + aiz.round + " repair rounds");
+                                if (!files.deferred.ContainsKey(entry.Path)) files.deferred[entry.Path] = engine.Pend(entry, "still changing after " + repair.round + " repair rounds");
                             }
                         }
                         finally
@@ -117,20 +117,20 @@ namespace MivaBex
                             if (runFinally) enumerator.Dispose();
                         }
 
-                        ait.Trace("H5 repair rounds exhausted; pending=" + aix.Count);
+                        engine.Trace("H5 repair rounds exhausted; pending=" + mismatched.Count);
                         goto L10;
                     }
 
                     object[] parts = new object[6];
                     parts[0] = "H5 post-install verification found ";
-                    parts[1] = aix.Count;
+                    parts[1] = mismatched.Count;
                     parts[2] = " mismatching file(s); repair round ";
-                    parts[3] = (aiz.round + 1);
+                    parts[3] = (repair.round + 1);
                     parts[4] = ": ";
-                    if (UpdateEngine.jr == null) UpdateEngine.jr = new Func<Entry, string>((Entry x) => x.Path);
-                    parts[5] = string.Join(", ", System.Linq.Enumerable.Select<Entry, string>(System.Linq.Enumerable.Take<Entry>(aix, 5), UpdateEngine.jr));
-                    ait.Trace(string.Concat(parts));
-                    enumerator = aix.GetEnumerator();
+                    if (UpdateEngine.entryPath == null) UpdateEngine.entryPath = new Func<Entry, string>((Entry x) => x.Path);
+                    parts[5] = string.Join(", ", System.Linq.Enumerable.Select<Entry, string>(System.Linq.Enumerable.Take<Entry>(mismatched, 5), UpdateEngine.entryPath));
+                    engine.Trace(string.Concat(parts));
+                    enumerator = mismatched.GetEnumerator();
                     try
                     {
                         while (enumerator.MoveNext())
@@ -139,8 +139,8 @@ namespace MivaBex
                             // Each mismatching file loses its verified stamp and is forced, so the
                             // next round rehashes it. The next round works only on these files and
                             // without full force.
-                            ait.Verified.Remove(ait.Target(entry.Path));
-                            aiv.Add(entry.Path);
+                            engine.Verified.Remove(engine.Target(entry.Path));
+                            forcedPaths.Add(entry.Path);
                         }
                     }
                     finally
@@ -148,110 +148,110 @@ namespace MivaBex
                         if (runFinally) enumerator.Dispose();
                     }
 
-                    aja.work = aix;
-                    aja.force = false;
-                    aiz.round++;
+                    files.work = mismatched;
+                    files.force = false;
+                    repair.round++;
                     L9: goto L0;
                     L10:
-                    aiu.Pending = Enumerable.ToList(aja.deferred.Values);
-                    result = aiu;
+                    outcome.Pending = Enumerable.ToList(files.deferred.Values);
+                    result = outcome;
                 }
                 catch (Exception ex)
                 {
-                    air = -2;
-                    ais.SetException(ex);
+                    state = -2;
+                    builder.SetException(ex);
                     return;
                 }
 
                 L11: ;
-                air = -2;
-                ais.SetResult(result);
+                state = -2;
+                builder.SetResult(result);
             }
 
             [System.Diagnostics.DebuggerHidden]
-            void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) => ais.SetStateMachine(param0);
+            void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine) => builder.SetStateMachine(stateMachine);
         }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private partial struct dx
+        private partial struct RunFilesMachine
         {
-            public int air;
-            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<SyncOutcome> ais;
-            public UpdateEngine ait;
+            public int state;
+            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<SyncOutcome> builder;
+            public UpdateEngine engine;
             public IList<Entry> entries;
             public bool force;
             public bool fullVerify;
             public HashSet<string> forced;
-            public SyncOutcome aiu;
-            public HashSet<string> aiv;
-            public bool aiw;
-            public List<Entry> aix;
-            public Func<List<Entry>> aiy;
-            public UpdateEngine.dw aiz;
-            public UpdateEngine.dv aja;
-            private System.Runtime.CompilerServices.TaskAwaiter<bool> ajb;
-            private System.Runtime.CompilerServices.TaskAwaiter<List<Entry>> ajd;
+            public SyncOutcome outcome;
+            public HashSet<string> forcedPaths;
+            public bool finished;
+            public List<Entry> mismatched;
+            public Func<List<Entry>> verifyWork;
+            public UpdateEngine.RepairScope repair;
+            public UpdateEngine.FilesScope files;
+            private System.Runtime.CompilerServices.TaskAwaiter<bool> pendingRound;
+            private System.Runtime.CompilerServices.TaskAwaiter<List<Entry>> pendingCheck;
         }
 
-        private sealed class dv
+        private sealed class FilesScope
         {
-            public UpdateEngine aio;
+            public UpdateEngine engine;
             public Dictionary<string, PendingFile> deferred;
             public IList<Entry> entries;
             public bool force;
             public bool fullVerify;
             public IList<Entry> work;
 
-            public dv()
+            public FilesScope()
             {
             }
         }
 
-        private sealed class dw
+        private sealed class RepairScope
         {
-            public UpdateEngine.dv aip;
+            public UpdateEngine.FilesScope files;
             public int round;
 
-            public dw()
+            public RepairScope()
             {
             }
 
             // The check after a round covers only that round's work, with the round's force.
-            public List<Entry> aiq() => aip.aio.PostVerify(aip.work, aip.force, aip.deferred);
+            public List<Entry> VerifyWork() => files.engine.PostVerify(files.work, files.force, files.deferred);
         }
 
-        private static Func<Entry, string> jr;
+        private static Func<Entry, string> entryPath;
 
         [System.Diagnostics.DebuggerStepThrough]
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(UpdateEngine.dx))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(UpdateEngine.RunFilesMachine))]
         private Task<SyncOutcome> RunFiles(IList<Entry> entries, bool force, bool fullVerify, HashSet<string> forced)
         {
-            UpdateEngine.dx machine = default;
-            machine.ait = this;
+            UpdateEngine.RunFilesMachine machine = default;
+            machine.engine = this;
             machine.entries = entries;
             machine.force = force;
             machine.fullVerify = fullVerify;
             machine.forced = forced;
-            machine.ais = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<SyncOutcome>.Create();
-            machine.air = -1;
-            machine.ais.Start<dx>(ref machine);
-            return machine.ais.Task;
+            machine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<SyncOutcome>.Create();
+            machine.state = -1;
+            machine.builder.Start<RunFilesMachine>(ref machine);
+            return machine.builder.Task;
         }
 
-        private sealed class ec
+        private sealed class DownloadScope
         {
-            public UpdateEngine.eb ajq;
-            public UpdateEngine.dy ajr;
+            public UpdateEngine.InstallScope install;
+            public UpdateEngine.RoundScope round;
             public SemaphoreSlim gate;
-            public ec()
+            public DownloadScope()
             {
             }
 
             [System.Diagnostics.DebuggerStepThrough]
-            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(UpdateEngine.ec.DownloadMachine))]
-            public Task ajs(Entry entry)
+            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(UpdateEngine.DownloadScope.DownloadMachine))]
+            public Task Download(Entry entry)
             {
-                UpdateEngine.ec.DownloadMachine machine = default;
+                UpdateEngine.DownloadScope.DownloadMachine machine = default;
                 machine.scope = this;
                 machine.entry = entry;
                 machine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
@@ -265,7 +265,7 @@ namespace MivaBex
             {
                 public int state;
                 public System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder;
-                public UpdateEngine.ec scope;
+                public UpdateEngine.DownloadScope scope;
                 public Entry entry;
                 private System.Runtime.CompilerServices.TaskAwaiter pendingAwaiter;
                 private object boxed;
@@ -288,7 +288,7 @@ namespace MivaBex
 
                                 state = 0;
                                 pendingAwaiter = awaiter;
-                                builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ec.DownloadMachine>(ref awaiter, ref this);
+                                builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.DownloadScope.DownloadMachine>(ref awaiter, ref this);
                                 runFinally = false;
                                 return;
                         }
@@ -303,7 +303,7 @@ namespace MivaBex
                         try
                         {
                             if (state == 1) goto L2;
-                            awaiter = scope.ajr.aje.DownloadFile(entry).GetAwaiter();
+                            awaiter = scope.round.engine.DownloadFile(entry).GetAwaiter();
                             if (awaiter.IsCompleted)
                             {
                                 goto L3;
@@ -311,7 +311,7 @@ namespace MivaBex
 
                             state = 1;
                             pendingAwaiter = awaiter;
-                            builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ec.DownloadMachine>(ref awaiter, ref this);
+                            builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.DownloadScope.DownloadMachine>(ref awaiter, ref this);
                             runFinally = false;
                             return;
                             L2:
@@ -324,7 +324,7 @@ namespace MivaBex
                             // The completed count rises only after a successful download. The gate
                             // is released on every exit once it was acquired, including on
                             // failures.
-                            Interlocked.Increment(ref scope.ajq.done);
+                            Interlocked.Increment(ref scope.install.done);
                         }
                         finally
                         {
@@ -346,39 +346,39 @@ namespace MivaBex
                 }
 
                 [System.Diagnostics.DebuggerHidden]
-                void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) => builder.SetStateMachine(param0);
+                void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine) => builder.SetStateMachine(stateMachine);
             }
         }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private partial struct ee : System.Runtime.CompilerServices.IAsyncStateMachine
+        private partial struct RunRoundMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
-            public int ajy;
-            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool> ajz;
-            public UpdateEngine aka;
+            public int state;
+            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool> builder;
+            public UpdateEngine engine;
             public IList<Entry> entries;
             public bool force;
             public HashSet<string> forced;
             public Dictionary<string, PendingFile> deferred;
             public SyncOutcome outcome;
-            public HashSet<string> akb;
-            public Timer akc;
-            public Task[] akd;
-            public Func<Entry, Task> ake;
-            public UpdateEngine.ec akf;
-            public Exception akg;
-            public bool akh;
-            public TimerCallback aki;
-            public Action akj;
-            public UpdateEngine.eb akk;
-            public Journal akl;
-            public Action akm;
-            public UpdateEngine.dy akn;
-            private System.Runtime.CompilerServices.TaskAwaiter ako;
-            private object akp;
+            public HashSet<string> seenHashes;
+            public Timer reporter;
+            public Task[] downloads;
+            public Func<Entry, Task> download;
+            public UpdateEngine.DownloadScope downloadScope;
+            public Exception failure;
+            public bool waiting;
+            public TimerCallback reportTick;
+            public Action scan;
+            public UpdateEngine.InstallScope install;
+            public Journal journal;
+            public Action recheck;
+            public UpdateEngine.RoundScope round;
+            private System.Runtime.CompilerServices.TaskAwaiter pendingAwaiter;
+            private object boxed;
         }
 
-        private partial struct ee
+        private partial struct RunRoundMachine
         {
             void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
             {
@@ -388,7 +388,7 @@ namespace MivaBex
                     System.Runtime.CompilerServices.TaskAwaiter awaiter;
                     string partial;
                     long resumed;
-                    switch (ajy)
+                    switch (state)
                     {
                         case 0: goto L0;
                         case 1:
@@ -397,62 +397,62 @@ namespace MivaBex
                         case 4: goto L2;
                     }
 
-                    akh = false;
-                    akn = new UpdateEngine.dy();
-                    akn.aje = aka;
-                    akn.entries = entries;
-                    akn.force = force;
-                    akn.forced = forced;
-                    akn.deferred = deferred;
-                    akn.outcome = outcome;
-                    akn.changes = new List<Entry>();
+                    waiting = false;
+                    round = new UpdateEngine.RoundScope();
+                    round.engine = engine;
+                    round.entries = entries;
+                    round.force = force;
+                    round.forced = forced;
+                    round.deferred = deferred;
+                    round.outcome = outcome;
+                    round.changes = new List<Entry>();
                     // Snapshots are keyed without regard to case, like the deferred and forced sets.
-                    akn.snapshots = new Dictionary<string, Change>(StringComparer.OrdinalIgnoreCase);
+                    round.snapshots = new Dictionary<string, Change>(StringComparer.OrdinalIgnoreCase);
                     // The scan reads and hashes files, so it runs on a worker thread.
-                    akj = new Action(akn.ajf);
-                    awaiter = Task.Run(akj).GetAwaiter();
+                    scan = new Action(round.Scan);
+                    awaiter = Task.Run(scan).GetAwaiter();
                     if (awaiter.IsCompleted)
                     {
                         goto L1;
                     }
 
-                    ajy = 0;
-                    ako = awaiter;
-                    ajz.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ee>(ref awaiter, ref this);
+                    state = 0;
+                    pendingAwaiter = awaiter;
+                    builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.RunRoundMachine>(ref awaiter, ref this);
                     runFinally = false;
                     return;
                     L0:
-                    awaiter = ako;
-                    ako = default(System.Runtime.CompilerServices.TaskAwaiter);
-                    ajy = -1;
+                    awaiter = pendingAwaiter;
+                    pendingAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                    state = -1;
                     L1:
                     awaiter.GetResult();
                     awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
                     // Nothing to change ends the round, and the caller verifies.
-                    if (akn.changes.Count == 0) goto L20;
-                    outcome.Changes += akn.changes.Count;
-                    if (aka.host.GameRunning())
+                    if (round.changes.Count == 0) goto L20;
+                    outcome.Changes += round.changes.Count;
+                    if (engine.host.GameRunning())
                     {
                         // Files of a live client are never rewritten: the update waits for the
                         // game to close.
                         outcome.WaitingForGame = true;
-                        akh = true;
+                        waiting = true;
                         goto L20;
                     }
 
-                    akn.ajg();
-                    akn.folder = Path.Combine(aka.root, ".mivabex-player", "backups", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-                    ClientPaths.NoLinks(akn.folder);
-                    Directory.CreateDirectory(akn.folder);
-                    akl = new Journal();
-                    akl.Root = aka.root;
-                    akl.Folder = akn.folder;
-                    akl.Id = Guid.NewGuid().ToString("N");
-                    akn.journal = akl;
+                    round.CheckFreeSpace();
+                    round.folder = Path.Combine(engine.root, ".mivabex-player", "backups", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+                    ClientPaths.NoLinks(round.folder);
+                    Directory.CreateDirectory(round.folder);
+                    journal = new Journal();
+                    journal.Root = engine.root;
+                    journal.Folder = round.folder;
+                    journal.Id = Guid.NewGuid().ToString("N");
+                    round.journal = journal;
                     L2:
                     try
                     {
-                        switch (ajy)
+                        switch (state)
                         {
                             case 1: goto L3;
                             case 2: goto L6;
@@ -460,34 +460,34 @@ namespace MivaBex
                             case 4: goto L11;
                         }
 
-                        akk = new UpdateEngine.eb();
-                        akk.ajm = akn;
-                        akk.unique = new List<Entry>();
-                        akk.toApply = new List<Entry>();
+                        install = new UpdateEngine.InstallScope();
+                        install.round = round;
+                        install.unique = new List<Entry>();
+                        install.toApply = new List<Entry>();
                         // Each distinct remote object downloads once; the first entry with a hash
                         // stands for every path that shares it.
-                        akb = new HashSet<string>(StringComparer.Ordinal);
-                        foreach (Entry candidate in akn.changes)
+                        seenHashes = new HashSet<string>(StringComparer.Ordinal);
+                        foreach (Entry candidate in round.changes)
                         {
-                            if (akb.Add(candidate.Hash)) akk.unique.Add(candidate);
+                            if (seenHashes.Add(candidate.Hash)) install.unique.Add(candidate);
                         }
 
-                        Interlocked.Exchange(ref aka.bytesDone, 0L);
+                        Interlocked.Exchange(ref engine.bytesDone, 0L);
                         long totalBytes = 0L;
-                        foreach (Entry item in akk.unique) totalBytes += item.Size;
-                        Interlocked.Exchange(ref aka.bytesTotal, totalBytes);
-                        foreach (Entry item in akk.unique)
+                        foreach (Entry item in install.unique) totalBytes += item.Size;
+                        Interlocked.Exchange(ref engine.bytesTotal, totalBytes);
+                        foreach (Entry item in install.unique)
                         {
                             // Bytes of a download left over from an earlier run count toward
                             // progress. A leftover longer than the file is not counted, and an
                             // error while probing it is ignored.
                             try
                             {
-                                partial = aka.PartPath(item);
+                                partial = engine.PartPath(item);
                                 if (File.Exists(partial))
                                 {
                                     resumed = new FileInfo(partial).Length;
-                                    if (resumed <= item.Size) Interlocked.Add(ref aka.bytesDone, resumed);
+                                    if (resumed <= item.Size) Interlocked.Add(ref engine.bytesDone, resumed);
                                 }
                             }
                             catch
@@ -495,36 +495,36 @@ namespace MivaBex
                             }
                         }
 
-                        aka.speedClock.Restart();
-                        // ajn reports every 500 ms, starting 500 ms in.
-                        aki = new TimerCallback(akk.ajn);
-                        akc = new Timer(aki, null, 500, 500);
-                        akf = new UpdateEngine.ec();
-                        akf.ajq = akk;
-                        akf.ajr = akn;
+                        engine.speedClock.Restart();
+                        // ReportDownload reports every 500 ms, starting 500 ms in.
+                        reportTick = new TimerCallback(install.ReportDownload);
+                        reporter = new Timer(reportTick, null, 500, 500);
+                        downloadScope = new UpdateEngine.DownloadScope();
+                        downloadScope.install = install;
+                        downloadScope.round = round;
                         // At most eight downloads run at once.
-                        akf.gate = new SemaphoreSlim(8);
+                        downloadScope.gate = new SemaphoreSlim(8);
                         L3:
                         try
                         {
-                            if (ajy == 1) goto L4;
-                            ake = new Func<Entry, Task>(akf.ajs);
-                            akd = Enumerable.ToArray(Enumerable.Select(akk.unique, ake));
-                            awaiter = Task.WhenAll(akd).GetAwaiter();
+                            if (state == 1) goto L4;
+                            download = new Func<Entry, Task>(downloadScope.Download);
+                            downloads = Enumerable.ToArray(Enumerable.Select(install.unique, download));
+                            awaiter = Task.WhenAll(downloads).GetAwaiter();
                             if (awaiter.IsCompleted)
                             {
                                 goto L5;
                             }
 
-                            ajy = 1;
-                            ako = awaiter;
-                            ajz.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ee>(ref awaiter, ref this);
+                            state = 1;
+                            pendingAwaiter = awaiter;
+                            builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.RunRoundMachine>(ref awaiter, ref this);
                             runFinally = false;
                             return;
                             L4:
-                            awaiter = ako;
-                            ako = default(System.Runtime.CompilerServices.TaskAwaiter);
-                            ajy = -1;
+                            awaiter = pendingAwaiter;
+                            pendingAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                            state = -1;
                             L5:
                             awaiter.GetResult();
                             awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
@@ -533,109 +533,109 @@ namespace MivaBex
                         {
                             if (runFinally)
                             {
-                                akc.Dispose();
-                                akf.gate.Dispose();
+                                reporter.Dispose();
+                                downloadScope.gate.Dispose();
                             }
                         }
 
-                        aka.speedClock.Stop();
-                        aka.Trace("Downloaded " + akk.unique.Count + " object(s): " + aka.SpeedLine());
+                        engine.speedClock.Stop();
+                        engine.Trace("Downloaded " + install.unique.Count + " object(s): " + engine.SpeedLine());
                         // A game started while the objects were downloading waits; the parts stay
                         // for a later run.
-                        if (aka.host.GameRunning())
+                        if (engine.host.GameRunning())
                         {
                             outcome.WaitingForGame = true;
-                            akh = true;
+                            waiting = true;
                             goto L20;
                         }
 
-                        if (aka.host.Developer) throw new Exception("Developer sync was enabled. Updates are now owned by Shared Client Launcher.");
-                        aka.Report("Preparing game update", "Rechecking changed files before installation. Your account remains available.", 85, false);
-                        // ajo rechecks every change and writes the journal, on a worker thread.
-                        akm = new Action(akk.ajo);
-                        awaiter = Task.Run(akm).GetAwaiter();
+                        if (engine.host.Developer) throw new Exception("Developer sync was enabled. Updates are now owned by Shared Client Launcher.");
+                        engine.Report("Preparing game update", "Rechecking changed files before installation. Your account remains available.", 85, false);
+                        // Recheck checks every change again and writes the journal, on a worker thread.
+                        recheck = new Action(install.Recheck);
+                        awaiter = Task.Run(recheck).GetAwaiter();
                         if (awaiter.IsCompleted)
                         {
                             goto L7;
                         }
 
-                        ajy = 2;
-                        ako = awaiter;
-                        ajz.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ee>(ref awaiter, ref this);
+                        state = 2;
+                        pendingAwaiter = awaiter;
+                        builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.RunRoundMachine>(ref awaiter, ref this);
                         runFinally = false;
                         return;
                         L6:
-                        awaiter = ako;
-                        ako = default(System.Runtime.CompilerServices.TaskAwaiter);
-                        ajy = -1;
+                        awaiter = pendingAwaiter;
+                        pendingAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                        state = -1;
                         L7:
                         awaiter.GetResult();
                         awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
                         // When nothing passed the recheck, nothing is applied.
-                        if (akk.toApply.Count == 0) goto L20;
-                        akg = null;
+                        if (install.toApply.Count == 0) goto L20;
+                        failure = null;
                         L8:
                         try
                         {
-                            if (ajy == 3) goto L9;
-                            awaiter = Task.Run(new Action(akk.ajp)).GetAwaiter();
+                            if (state == 3) goto L9;
+                            awaiter = Task.Run(new Action(install.ApplyChanges)).GetAwaiter();
                             if (awaiter.IsCompleted)
                             {
                                 goto L10;
                             }
 
-                            ajy = 3;
-                            ako = awaiter;
-                            ajz.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ee>(ref awaiter, ref this);
+                            state = 3;
+                            pendingAwaiter = awaiter;
+                            builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.RunRoundMachine>(ref awaiter, ref this);
                             runFinally = false;
                             return;
                             L9:
-                            awaiter = ako;
-                            ako = default(System.Runtime.CompilerServices.TaskAwaiter);
-                            ajy = -1;
+                            awaiter = pendingAwaiter;
+                            pendingAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                            state = -1;
                             L10:
                             awaiter.GetResult();
                             awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
                         }
                         catch (GameStartedException ex)
                         {
-                            akg = ex;
-                            aka.Trace("Apply stopped: " + ex.Message);
+                            failure = ex;
+                            engine.Trace("Apply stopped: " + ex.Message);
                         }
                         catch (Exception ex)
                         {
-                            akg = ex;
-                            aka.Trace("Apply failed: " + ex.GetType().Name + ": " + ex.Message);
+                            failure = ex;
+                            engine.Trace("Apply failed: " + ex.GetType().Name + ": " + ex.Message);
                         }
 
-                        if (akg == null)
+                        if (failure == null)
                         {
                             // The apply finished: older rollback sets are pruned.
-                            aka.PruneBackups();
+                            engine.PruneBackups();
                             goto L20;
                         }
 
                         L11:
                         try
                         {
-                            if (ajy == 4) goto L12;
+                            if (state == 4) goto L12;
                             // The previous files are restored before anything else, since a game may
                             // be about to start on the half-updated client.
-                            awaiter = Task.Run(new Action(aka.RestoreJournal)).GetAwaiter();
+                            awaiter = Task.Run(new Action(engine.RestoreJournal)).GetAwaiter();
                             if (awaiter.IsCompleted)
                             {
                                 goto L13;
                             }
 
-                            ajy = 4;
-                            ako = awaiter;
-                            ajz.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.ee>(ref awaiter, ref this);
+                            state = 4;
+                            pendingAwaiter = awaiter;
+                            builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, UpdateEngine.RunRoundMachine>(ref awaiter, ref this);
                             runFinally = false;
                             return;
                             L12:
-                            awaiter = ako;
-                            ako = default(System.Runtime.CompilerServices.TaskAwaiter);
-                            ajy = -1;
+                            awaiter = pendingAwaiter;
+                            pendingAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                            state = -1;
                             L13:
                             awaiter.GetResult();
                             awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
@@ -644,80 +644,80 @@ namespace MivaBex
                         {
                             // RestoreJournal refuses while a game runs; the journal stays and the
                             // next check restores it once the game has closed.
-                            akg = ex;
-                            aka.Trace("Restore postponed: " + ex.Message);
+                            failure = ex;
+                            engine.Trace("Restore postponed: " + ex.Message);
                         }
 
-                        if (akg is GameStartedException)
+                        if (failure is GameStartedException)
                         {
                             // A live client is never overwritten: the update waits, it is not
                             // reported as a failure.
                             outcome.WaitingForGame = true;
-                            akh = true;
+                            waiting = true;
                             goto L20;
                         }
 
                         // The original stack trace is kept when the failure is rethrown after the
                         // restore.
-                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(akg).Throw();
+                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
                     }
                     finally
                     {
                         // Empty rollback folders must not accumulate.
-                        if (runFinally) aka.DropIfNoBackups(akn.folder);
+                        if (runFinally) engine.DropIfNoBackups(round.folder);
                     }
                 }
                 catch (Exception ex)
                 {
-                    ajy = -2;
-                    ajz.SetException(ex);
+                    state = -2;
+                    builder.SetException(ex);
                     return;
                 }
 
                 L20: ;
-                ajy = -2;
-                ajz.SetResult(akh);
+                state = -2;
+                builder.SetResult(waiting);
             }
 
             [System.Diagnostics.DebuggerHidden]
-            void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) => ajz.SetStateMachine(param0);
+            void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine) => builder.SetStateMachine(stateMachine);
         }
 
         [System.Diagnostics.DebuggerStepThrough]
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(UpdateEngine.ee))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(UpdateEngine.RunRoundMachine))]
         private Task<bool> RunRound(IList<Entry> entries, bool force, HashSet<string> forced, Dictionary<string, PendingFile> deferred, SyncOutcome outcome)
         {
-            UpdateEngine.ee machine = default;
-            machine.aka = this;
+            UpdateEngine.RunRoundMachine machine = default;
+            machine.engine = this;
             machine.entries = entries;
             machine.force = force;
             machine.forced = forced;
             machine.deferred = deferred;
             machine.outcome = outcome;
-            machine.ajz = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool>.Create();
-            machine.ajy = -1;
-            machine.ajz.Start<ee>(ref machine);
-            return machine.ajz.Task;
+            machine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool>.Create();
+            machine.state = -1;
+            machine.builder.Start<RunRoundMachine>(ref machine);
+            return machine.builder.Task;
         }
 
-        private sealed class dy
+        private sealed class RoundScope
         {
             public List<Entry> changes;
             public Dictionary<string, Change> snapshots;
             public string folder;
             public Journal journal;
-            public UpdateEngine aje;
+            public UpdateEngine engine;
             public IList<Entry> entries;
             public bool force;
             public HashSet<string> forced;
             public Dictionary<string, PendingFile> deferred;
             public SyncOutcome outcome;
 
-            public dy()
+            public RoundScope()
             {
             }
 
-            public void ajf()
+            public void Scan()
             {
                 int scanned, reused, hashed, touched, stale;
                 Stopwatch clock;
@@ -727,7 +727,7 @@ namespace MivaBex
                 FileStamp stamp;
                 bool isForced;
                 FileInfo info;
-                dy.HashScope hashing = new dy.HashScope();
+                RoundScope.HashScope hashing = new RoundScope.HashScope();
                 hashing.owner = this;
                 scanned = 0;
                 reused = 0;
@@ -742,12 +742,12 @@ namespace MivaBex
                     scanned++;
                     if (!ClientPaths.IsUserLocalPath(entry.Path) && !deferred.ContainsKey(entry.Path))
                     {
-                        target = aje.ScanTarget(entry.Path);
+                        target = engine.ScanTarget(entry.Path);
                         isForced = forced.Contains(entry.Path);
                         // The stored stamp is trusted without touching the disk only when neither
                         // force nor a forced path applies and the stamp's valid hash and size both
                         // equal the catalog's.
-                        if (!force && !isForced && aje.Verified.TryGetValue(target, out stamp) && stamp != null && ClientPaths.ValidHash(stamp.Hash) && stamp.Hash == entry.Hash && stamp.Size == entry.Size)
+                        if (!force && !isForced && engine.Verified.TryGetValue(target, out stamp) && stamp != null && ClientPaths.ValidHash(stamp.Hash) && stamp.Hash == entry.Hash && stamp.Size == entry.Size)
                         {
                             reused++;
                             // Progress is throttled to about one report per 250 ms for reused
@@ -755,7 +755,7 @@ namespace MivaBex
                             // reports. Reuse is capped at 99 percent.
                             if (clock.ElapsedMilliseconds >= 250L || scanned == entries.Count)
                             {
-                                aje.Report("Checking update", reused.ToString("N0") + " trusted · " + changes.Count.ToString("N0") + " to update · CHECK FILES = full repair", Math.Min(99, (int)(100L * scanned / Math.Max(1, entries.Count))), false);
+                                engine.Report("Checking update", reused.ToString("N0") + " trusted · " + changes.Count.ToString("N0") + " to update · CHECK FILES = full repair", Math.Min(99, (int)(100L * scanned / Math.Max(1, entries.Count))), false);
                                 clock.Restart();
                             }
                         }
@@ -771,7 +771,7 @@ namespace MivaBex
                             {
                                 toHash.Add(entry);
                             }
-                            else if (aje.Verified.TryGetValue(target, out stamp) && stamp != null && ClientPaths.ValidHash(stamp.Hash))
+                            else if (engine.Verified.TryGetValue(target, out stamp) && stamp != null && ClientPaths.ValidHash(stamp.Hash))
                             {
                                 info = new FileInfo(target);
                                 // An unchanged length and last-write time mean the stamp still
@@ -787,7 +787,7 @@ namespace MivaBex
                                     // A stamp whose size or time no longer matches is dropped and
                                     // counted as healed, and the file is hashed fresh.
                                     stale++;
-                                    aje.Verified.Remove(target);
+                                    engine.Verified.Remove(target);
                                     toHash.Add(entry);
                                 }
                             }
@@ -806,7 +806,7 @@ namespace MivaBex
                             }
                             if (clock.ElapsedMilliseconds >= 200L || scanned == entries.Count)
                             {
-                                aje.Report(force ? "Checking game files" : "Checking update", force ? scanned.ToString("N0") + " / " + entries.Count.ToString("N0") : touched.ToString("N0") + " checked · " + changes.Count.ToString("N0") + " to update · " + reused.ToString("N0") + " trusted", (int)(100L * scanned / Math.Max(1, entries.Count)), false);
+                                engine.Report(force ? "Checking game files" : "Checking update", force ? scanned.ToString("N0") + " / " + entries.Count.ToString("N0") : touched.ToString("N0") + " checked · " + changes.Count.ToString("N0") + " to update · " + reused.ToString("N0") + " trusted", (int)(100L * scanned / Math.Max(1, entries.Count)), false);
                                 clock.Restart();
                             }
                         }
@@ -827,14 +827,14 @@ namespace MivaBex
                     entry = item;
                     if (hashing.hashDeferred.TryGetValue(entry.Path, out string reason))
                     {
-                        deferred[entry.Path] = aje.Pend(entry, "busy while checking: " + reason);
+                        deferred[entry.Path] = engine.Pend(entry, "busy while checking: " + reason);
                     }
                     else
                     {
                         // Every non-deferred file must have a result. A missing one is treated as
                         // a hard error rather than a silent skip.
                         if (!hashing.hashResults.TryGetValue(entry.Path, out FileStamp fresh)) throw new Exception("Hash result missing: " + entry.Path);
-                        aje.Verified[aje.ScanTarget(entry.Path)] = fresh;
+                        engine.Verified[engine.ScanTarget(entry.Path)] = fresh;
                         hashed++;
                         snapshots[entry.Path] = new Change { Path = entry.Path, Existed = true, Before = fresh.Hash, After = entry.Hash };
                         if (fresh.Size != entry.Size || fresh.Hash != entry.Hash) changes.Add(entry);
@@ -844,14 +844,14 @@ namespace MivaBex
                 outcome.DiskTouches += touched;
                 outcome.Hashed += hashed;
                 outcome.Healed += stale;
-                aje.Trace("Client check scanned=" + scanned + " reused=" + reused + " disk=" + touched + " hashed=" + hashed + " changes=" + changes.Count + " staleStamps=" + stale + " force=" + force);
+                engine.Trace("Client check scanned=" + scanned + " reused=" + reused + " disk=" + touched + " hashed=" + hashed + " changes=" + changes.Count + " staleStamps=" + stale + " force=" + force);
             }
 
-            public void ajg() => aje.CheckFreeSpace(changes);
+            public void CheckFreeSpace() => engine.CheckFreeSpace(changes);
 
             internal sealed class HashScope
             {
-                public dy owner;
+                public RoundScope owner;
                 public ConcurrentDictionary<string, FileStamp> hashResults;
                 public ConcurrentDictionary<string, string> hashDeferred;
                 public ConcurrentQueue<Exception> hashErrors;
@@ -868,7 +868,7 @@ namespace MivaBex
                     item.entry = entry;
                     try
                     {
-                        hashResults[item.entry.Path] = owner.aje.WithRetry<FileStamp>(new Func<FileStamp>(item.Stamp), item.entry.Path);
+                        hashResults[item.entry.Path] = owner.engine.WithRetry<FileStamp>(new Func<FileStamp>(item.Stamp), item.entry.Path);
                     }
                     catch (Exception ex)
                     {
@@ -880,64 +880,64 @@ namespace MivaBex
                 internal sealed class HashItem
                 {
                     public HashScope scope;
-                    public dy owner;
+                    public RoundScope owner;
                     public Entry entry;
 
                     public HashItem()
                     {
                     }
 
-                    public FileStamp Stamp() => UpdateEngine.StableStamp(owner.aje.ScanTarget(entry.Path));
+                    public FileStamp Stamp() => UpdateEngine.StableStamp(owner.engine.ScanTarget(entry.Path));
                 }
             }
         }
 
-        private sealed class eb
+        private sealed class InstallScope
         {
-            public dy ajm;
+            public RoundScope round;
             public List<Entry> unique;
             public int done;
             public List<Entry> toApply;
 
-            public eb()
+            public InstallScope()
             {
             }
 
-            public void ajn(object state)
+            public void ReportDownload(object state)
             {
-                long total = Interlocked.Read(ref ajm.aje.bytesTotal);
+                long total = Interlocked.Read(ref round.engine.bytesTotal);
                 // Both percentages clamp BytesDone to the total, and a zero total is treated as 1.
                 // Downloading fills 0 to 85 of the bar; for example, 50 of 200 bytes shows 25%
                 // text and 21 on the bar.
-                ajm.aje.Report("Downloading " + Volatile.Read(ref done) + " / " + unique.Count + " (" + (int)Math.Min(100L, Math.Min(total, ajm.aje.BytesDone) * 100L / Math.Max(1L, total)) + "%)", ajm.aje.SpeedLine(), (int)(Math.Min(total, ajm.aje.BytesDone) * 85L / Math.Max(1L, total)), false);
+                round.engine.Report("Downloading " + Volatile.Read(ref done) + " / " + unique.Count + " (" + (int)Math.Min(100L, Math.Min(total, round.engine.BytesDone) * 100L / Math.Max(1L, total)) + "%)", round.engine.SpeedLine(), (int)(Math.Min(total, round.engine.BytesDone) * 85L / Math.Max(1L, total)), false);
             }
 
-            public void ajo()
+            public void Recheck()
             {
                 Change change;
                 string reason;
                 ReconcileState state;
-                foreach (Entry entry in ajm.changes)
+                foreach (Entry entry in round.changes)
                 {
                     if (!ClientPaths.IsUserLocalPath(entry.Path))
                     {
-                        change = ajm.snapshots[entry.Path];
-                        state = ajm.aje.Reconcile(entry, change, out reason);
+                        change = round.snapshots[entry.Path];
+                        state = round.engine.Reconcile(entry, change, out reason);
                         // Reconcile sorts each change: already current is only counted, deferred
                         // is set aside with its reason, and anything else is journaled and queued.
                         // Healed additionally counts as a repair.
                         if (state == UpdateEngine.ReconcileState.AlreadyCurrent)
                         {
-                            ajm.outcome.AlreadyCurrent++;
+                            round.outcome.AlreadyCurrent++;
                         }
                         else if (state == UpdateEngine.ReconcileState.Deferred)
                         {
-                            ajm.deferred[entry.Path] = ajm.aje.Pend(entry, reason);
+                            round.deferred[entry.Path] = round.engine.Pend(entry, reason);
                         }
                         else
                         {
-                            if (state == UpdateEngine.ReconcileState.Healed) ajm.outcome.Healed++;
-                            ajm.journal.Changes.Add(change);
+                            if (state == UpdateEngine.ReconcileState.Healed) round.outcome.Healed++;
+                            round.journal.Changes.Add(change);
                             toApply.Add(entry);
                         }
                     }
@@ -948,12 +948,12 @@ namespace MivaBex
                 // indices can't be applied to this journal.
                 if (toApply.Count > 0)
                 {
-                    ajm.aje.DeleteProgress();
-                    ClientPaths.AtomicText(ajm.aje.ActiveJournal, ajm.aje.json.Serialize(ajm.journal));
+                    round.engine.DeleteProgress();
+                    ClientPaths.AtomicText(round.engine.ActiveJournal, round.engine.json.Serialize(round.journal));
                 }
             }
 
-            public void ajp()
+            public void ApplyChanges()
             {
                 int applied = 0;
                 long totalBytes = 0L;
@@ -970,24 +970,24 @@ namespace MivaBex
                 string temp, part, lockError;
                 int attempt;
                 string backupHash, partPath;
-                using (UpdateEngine.ProgressWriter progress = new UpdateEngine.ProgressWriter(ajm.aje.ProgressJournal, ajm.journal.Id))
+                using (UpdateEngine.ProgressWriter progress = new UpdateEngine.ProgressWriter(round.engine.ProgressJournal, round.journal.Id))
                 {
                     for (index = 0; index < toApply.Count; index++)
                     {
                         entry = toApply[index];
-                        // Journal.Changes lines up by index with toApply because ajo appends to
+                        // Journal.Changes lines up by index with toApply because Recheck appends to
                         // both in the same order. Progress records therefore use the same index.
-                        change = ajm.journal.Changes[index];
+                        change = round.journal.Changes[index];
                         // Bytes are counted before the file is handled, so deferred and skipped
                         // files still advance the progress bar. Negative sizes count as zero.
                         appliedBytes += Math.Max(0L, entry.Size);
                         // These checks run before each file, so a game launch or a developer-sync
                         // switch aborts with an exception before the next write. The message tells
                         // the caller to restore the previous files.
-                        if (ajm.aje.host.GameRunning()) throw new GameStartedException("Game started during update. Restoring previous files.");
-                        if (ajm.aje.host.Developer) throw new Exception("Developer sync was enabled during update. Restoring previous files.");
-                        target = ajm.aje.Target(entry.Path);
-                        backup = Path.Combine(ajm.folder, "original", entry.Path.Replace('/', '\\'));
+                        if (round.engine.host.GameRunning()) throw new GameStartedException("Game started during update. Restoring previous files.");
+                        if (round.engine.host.Developer) throw new Exception("Developer sync was enabled during update. Restoring previous files.");
+                        target = round.engine.Target(entry.Path);
+                        backup = Path.Combine(round.folder, "original", entry.Path.Replace('/', '\\'));
                         ClientPaths.NoLinks(backup);
                         Directory.CreateDirectory(Path.GetDirectoryName(target));
                         // A file counts as drifted when it no longer matches what the scan saw: it
@@ -998,21 +998,21 @@ namespace MivaBex
                         drifted = change.Existed ? !File.Exists(target) || ClientPaths.Hash(target) != change.Before : File.Exists(target);
                         if (drifted)
                         {
-                            state = ajm.aje.Reconcile(entry, change, out reason);
+                            state = round.engine.Reconcile(entry, change, out reason);
                             progress.Record(index, change);
                             if (state == UpdateEngine.ReconcileState.AlreadyCurrent)
                             {
-                                ajm.outcome.AlreadyCurrent++;
+                                round.outcome.AlreadyCurrent++;
                                 continue;
                             }
 
                             if (state == UpdateEngine.ReconcileState.Deferred)
                             {
-                                ajm.deferred[entry.Path] = ajm.aje.Pend(entry, reason);
+                                round.deferred[entry.Path] = round.engine.Pend(entry, reason);
                                 continue;
                             }
 
-                            ajm.outcome.Healed += 1;
+                            round.outcome.Healed += 1;
                         }
 
                         // A unique temp name next to the target keeps the replace on one volume
@@ -1021,7 +1021,7 @@ namespace MivaBex
                         temp = string.Concat(target, ".mivabex-new-", Guid.NewGuid().ToString("N"));
                         try
                         {
-                            part = ajm.aje.PartPath(entry);
+                            part = round.engine.PartPath(entry);
                             if (!File.Exists(part)) throw new Exception("Downloaded file missing, it will be downloaded again: " + entry.Path);
                             File.Copy(part, temp);
                             // The copy is verified, not the part file in place. A part that fails
@@ -1091,7 +1091,7 @@ namespace MivaBex
                                     // written.
                                     change.Attempted = false;
                                     progress.Record(index, change);
-                                    ajm.deferred[entry.Path] = ajm.aje.Pend(entry, "in use by another process: " + lockError);
+                                    round.deferred[entry.Path] = round.engine.Pend(entry, "in use by another process: " + lockError);
                                     object[] parts = new object[7];
                                     parts[0] = "H3 deferred locked file after ";
                                     parts[1] = UpdateEngine.RetryAttempts;
@@ -1100,7 +1100,7 @@ namespace MivaBex
                                     parts[4] = " (";
                                     parts[5] = lockError;
                                     parts[6] = ")";
-                                    ajm.aje.Trace(string.Concat(parts));
+                                    round.engine.Trace(string.Concat(parts));
                                     continue;
                                 }
 
@@ -1111,16 +1111,16 @@ namespace MivaBex
                                 backupHash = ClientPaths.Hash(backup);
                                 if (backupHash != change.Before)
                                 {
-                                    ajm.aje.Trace("H2 backup hash refreshed for " + entry.Path + " (file changed between check and replace; original preserved in backup)");
+                                    round.engine.Trace("H2 backup hash refreshed for " + entry.Path + " (file changed between check and replace; original preserved in backup)");
                                     change.Before = backupHash;
                                     progress.Record(index, change);
-                                    ajm.outcome.Healed += 1;
+                                    round.outcome.Healed += 1;
                                 }
                             }
                             else File.Move(temp, target);
-                            ajm.aje.Verified.Remove(target);
+                            round.engine.Verified.Remove(target);
                             applied++;
-                            ajm.outcome.Applied++;
+                            round.outcome.Applied++;
                         }
                         finally
                         {
@@ -1145,7 +1145,7 @@ namespace MivaBex
                             parts[8] = " MB (";
                             parts[9] = Math.Min(100L, appliedBytes * 100L / Math.Max(1L, totalBytes));
                             parts[10] = "%)";
-                            ajm.aje.Report(string.Concat(parts), entry.Path, 85 + (int)Math.Min(14L, appliedBytes * 14L / Math.Max(1L, totalBytes)), false);
+                            round.engine.Report(string.Concat(parts), entry.Path, 85 + (int)Math.Min(14L, appliedBytes * 14L / Math.Max(1L, totalBytes)), false);
                         }
 
                         // Progress is synced before the journal is rewritten, and only then is the
@@ -1154,7 +1154,7 @@ namespace MivaBex
                         if (progress.CheckpointDue)
                         {
                             progress.Sync();
-                            ClientPaths.AtomicText(ajm.aje.ActiveJournal, ajm.aje.json.Serialize(ajm.journal));
+                            ClientPaths.AtomicText(round.engine.ActiveJournal, round.engine.json.Serialize(round.journal));
                             progress.CheckpointDone();
                         }
                     }
@@ -1163,13 +1163,13 @@ namespace MivaBex
                 // The journal and progress are removed only after every index is processed. An
                 // exception leaves them in place for restore. Part files are then cleaned up one
                 // by one, and a failed delete never fails the update.
-                File.Delete(ajm.aje.ActiveJournal);
-                ajm.aje.DeleteProgress();
+                File.Delete(round.engine.ActiveJournal);
+                round.engine.DeleteProgress();
                 foreach (Entry leftover in toApply)
                 {
                     try
                     {
-                        partPath = ajm.aje.PartPath(leftover);
+                        partPath = round.engine.PartPath(leftover);
                         if (File.Exists(partPath)) File.Delete(partPath);
                     }
                     catch

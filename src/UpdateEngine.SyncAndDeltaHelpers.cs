@@ -14,8 +14,8 @@ namespace MivaBex
 {
     public sealed partial class UpdateEngine
     {
-        // A file the apply could not replace (deferred by eb.ajp with this reason), as opposed to
-        // one merely deferred while it was checked.
+        // A file the apply could not replace (deferred by InstallScope.ApplyChanges with this
+        // reason), as opposed to one merely deferred while it was checked.
         static bool LockedOrWriteFailed(PendingFile file)
         {
             return file.Reason != null && file.Reason.StartsWith("in use by another process", StringComparison.Ordinal);
@@ -91,14 +91,15 @@ namespace MivaBex
             toApply.Add(entry);
         }
 
-        // The staged files go through the apply of RunRound (eb.ajo, eb.ajp) under the journal.
+        // The staged files go through the apply of RunRound (InstallScope.Recheck,
+        // InstallScope.ApplyChanges) under the journal.
         void Apply(List<Entry> toApply, Journal journal)
         {
             journal.Engine = this;
             if (journal.Changes == null) journal.Changes = new List<Change>();
-            var scope = new dy
+            var scope = new RoundScope
             {
-                aje = this, folder = journal.Folder, journal = journal, outcome = new SyncOutcome(), changes = new List<Entry>(),
+                engine = this, folder = journal.Folder, journal = journal, outcome = new SyncOutcome(), changes = new List<Entry>(),
                 snapshots = new Dictionary<string, Change>(StringComparer.OrdinalIgnoreCase),
                 deferred = new Dictionary<string, PendingFile>(StringComparer.OrdinalIgnoreCase)
             };
@@ -114,9 +115,9 @@ namespace MivaBex
                 // Before stays null: Reconcile fills it in from the file on disk.
                 scope.snapshots[entry.Path] = new Change { Path = entry.Path, Existed = File.Exists(Target(entry.Path)), After = entry.Hash };
             }
-            var apply = new eb { ajm = scope, toApply = new List<Entry>() };
-            apply.ajo();
-            apply.ajp();
+            var apply = new InstallScope { round = scope, toApply = new List<Entry>() };
+            apply.Recheck();
+            apply.ApplyChanges();
         }
 
         // ---------------------------------------------------------------
