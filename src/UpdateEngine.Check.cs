@@ -104,7 +104,7 @@ namespace MivaBex
                     Trace("L1: game started; feed download postponed");
                     return Done(UpdateStatus.WaitingForGame, "probe-wait", total, "A client update is waiting. Close all game clients to install it; it continues automatically.");
                 }
-                downloaded = await FetchFeed("patch/latest.json", "latest", 64 * 1024 * 1024, false);
+                downloaded = await FetchFeed("patch/latest.json", "latest", ManifestMaxBytes, false);
                 feedData = downloaded.Data;
             }
             // Reaching here with a cached feed while a game runs skips both the download and the

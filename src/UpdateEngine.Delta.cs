@@ -151,10 +151,10 @@ public sealed partial class UpdateEngine
 
         var lookup = new Dictionary<long, List<DeltaRef>>();
         // Only edges that move forward inside the installed-to-feed range, carry a valid hash and
-        // are at most 64 MiB (67108864 bytes) are used; every other entry in the index is ignored.
+        // are at most MaxJsonBytes (64 MiB) are used; every other entry in the index is ignored.
         foreach (DeltaRef d in index.Deltas.Where(delegate(DeltaRef d) {
             return d != null && d.From < d.To && d.From >= record.Revision && d.To <= probe.Revision
-                && ClientPaths.ValidHash(d.Sha256) && d.Size > 0 && d.Size <= 67108864L;
+                && ClientPaths.ValidHash(d.Sha256) && d.Size > 0 && d.Size <= MaxJsonBytes;
         }))
         {
             List<DeltaRef> list;

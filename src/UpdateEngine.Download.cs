@@ -34,7 +34,7 @@ if(Current==null||Current.Files==null||Current.Files.Length==0){Trace("Pre-downl
 // The interval is reset before any fetch, so a failing feed is retried only after 10 to 19 minutes
 // more than the base interval.
 if(DateTime.UtcNow<nextPreDownloadUtc)return 0;nextPreDownloadUtc=DateTime.UtcNow.AddMinutes(PreDownloadIntervalMinutes+new Random().Next(0,10));PruneParts();
-byte[] data=null;FetchResult next=null;try{next=await FetchFeed("patch/next.json","next",64L*1024*1024,false);data=next.Data;}catch(Exception ex){Trace("Pre-download: no next revision ("+ex.Message+")");}
+byte[] data=null;FetchResult next=null;try{next=await FetchFeed("patch/next.json","next",ManifestMaxBytes,false);data=next.Data;}catch(Exception ex){Trace("Pre-download: no next revision ("+ex.Message+")");}
 if(data==null)return 0;Feed feed;try{feed=DecodeFeed(data);}catch(Exception ex){Trace("Pre-download: no next revision ("+ex.Message+")");return 0;}
 if(!next.NotModified)StoreFeed("next",data,next);if(feed.Revision==preparedRevision){Trace("Pre-download: revision "+feed.Revision+" already prepared");return 0;}
 if(Current!=null&&feed.Revision<=Current.Revision){Trace("Pre-download: next revision "+feed.Revision+" is not newer");return 0;}

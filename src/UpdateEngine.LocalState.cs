@@ -196,7 +196,7 @@ namespace MivaBex
                 if (!ClientPaths.ValidHash(sha)) return null;
                 string p = Path.Combine(FeedCacheDir, sha + ".json");
                 ClientPaths.NoLinks(p);
-                if (!File.Exists(p) || new FileInfo(p).Length > 64L << 20) return null;
+                if (!File.Exists(p) || new FileInfo(p).Length > ManifestMaxBytes) return null;
                 byte[] b = File.ReadAllBytes(p);
                 if (Sha256Hex(b) == sha) return b;
                 try { File.Delete(p); } catch { } // corrupted: drop, never serve
