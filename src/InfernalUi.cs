@@ -481,21 +481,21 @@ namespace MivaBex
     public static class RailFit
     {
         // Nearest-integer rounding shared by all rail measurements.
-        private static int R(double v) { return (int)Math.Round(v); }
+        private static int Round(double v) { return (int)Math.Round(v); }
 
         // Shrinks the rail measurements to fit the available height; if that is not
         // enough, the headings are dropped and only buttons remain.
         public static RailMetrics Compute(int available, int buttons, int headings, float s)
         {
             // All base sizes are scaled by 1.188 times the DPI factor. For example, at s = 1 a
-            // button is R(47.52) = 48 px and a gap is 6 px.
+            // button is Round(47.52) = 48 px and a gap is 6 px.
             double scale = 1.188 * s;
-            int minButton = R(40 * scale);
+            int minButton = Round(40 * scale);
             int minClearPerButton = (int)Math.Ceiling(22f * s);
             RailMetrics m = new RailMetrics
             {
-                Button = R(40 * scale), Gap = R(5 * scale),
-                Heading = R(22 * scale), HeadingTop = R(6 * scale), HeadingBottom = R(2 * scale),
+                Button = Round(40 * scale), Gap = Round(5 * scale),
+                Heading = Round(22 * scale), HeadingTop = Round(6 * scale), HeadingBottom = Round(2 * scale),
                 Headings = headings > 0
             };
             // With no buttons the full-size metrics are returned unchanged. This also keeps the
@@ -508,11 +508,11 @@ namespace MivaBex
                 double factor = Math.Max(0, available / (double)required);
                 // Every size is first scaled by available/required. The minimums (22 logical px
                 // per button, 13 per heading, 1 px gap) can still leave the total too large.
-                m.Button = Math.Max(minClearPerButton, R(minButton * factor));
-                m.Gap = Math.Max(1, R(m.Gap * factor));
-                m.Heading = Math.Max((int)Math.Ceiling(13f * s), R(m.Heading * factor));
-                m.HeadingTop = R(m.HeadingTop * factor);
-                m.HeadingBottom = R(m.HeadingBottom * factor);
+                m.Button = Math.Max(minClearPerButton, Round(minButton * factor));
+                m.Gap = Math.Max(1, Round(m.Gap * factor));
+                m.Heading = Math.Max((int)Math.Ceiling(13f * s), Round(m.Heading * factor));
+                m.HeadingTop = Round(m.HeadingTop * factor);
+                m.HeadingBottom = Round(m.HeadingBottom * factor);
                 int remaining = m.Total(buttons, headings) - available;
                 // If scaling left spare height, it goes back to the buttons, but never above their
                 // full size.
@@ -576,7 +576,7 @@ namespace MivaBex
                     label.Margin = new Padding(0, m.HeadingTop, 0, m.HeadingBottom);
                     // Padding is part of Label.Height, so it is limited by the heading height.
                     label.Padding = new Padding(2,
-                        Math.Min(R(6 * scale), Math.Max(0, m.Heading - (int)Math.Ceiling(12f * s))), 0, 0);
+                        Math.Min(Round(6 * scale), Math.Max(0, m.Heading - (int)Math.Ceiling(12f * s))), 0, 0);
                 }
             }
             return m;

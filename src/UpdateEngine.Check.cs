@@ -42,15 +42,15 @@ namespace MivaBex
             RevisionProbe probe = await ProbeRevisionAsync();
             // While any client is running only the revision probe decides here;
             // a newer revision is not downloaded until every client closes.
-            bool gameStarting = host.GameRunning();
+            bool gameRunning = host.GameRunning();
             // The wait marker is dropped once no client runs, so the next tick with the game open
             // downloads or waits afresh instead of reusing a stale revision.
-            if (!gameStarting) waitingManifest = null;
+            if (!gameRunning) waitingManifest = null;
             // A published revision other than the one last installed means an
             // update exists. While waiting for the game to close nothing is
             // downloaded. The repair can also wait here while a game runs.
-            if (!force && !stagedDue && (!fullVerifyDue || gameStarting)
-                && ((PinsCurrent(probe == null ? -1 : probe.Revision)) || gameStarting)
+            if (!force && !stagedDue && (!fullVerifyDue || gameRunning)
+                && (PinsCurrent(probe == null ? -1 : probe.Revision) || gameRunning)
                 && TryFastReadyFromProbe(probe))
             {
                 Trace("Fast probe check completed in " + total.ElapsedMilliseconds + " ms (no manifest download)");
@@ -59,7 +59,7 @@ namespace MivaBex
 
             string manifestId = probe == null ? null : ClientPaths.NormalizeHex(probe.ManifestSha256);
             byte[] feedData = manifestId == null ? null : CachedFeed(manifestId);
-            if (gameStarting)
+            if (gameRunning)
             {
                 if (probe == null && !force)
                     return Done(UpdateStatus.Retry, "probe-unavailable", total, "The update server could not be reached. It retries automatically; PLAY stays available.");
@@ -83,7 +83,7 @@ namespace MivaBex
             // Delta is tried only on a normal background run with a probe result and no cached
             // feed; a null first item means it fell back, and the second item gives the reason
             // that appears in the final mode text.
-            if (!force && !fullVerifyDue && !DisableDelta && !host.Developer && probe != null && !gameStarting && feedData == null)
+            if (!force && !fullVerifyDue && !DisableDelta && !host.Developer && probe != null && !gameRunning && feedData == null)
             {
                 Tuple<UpdateResult, string> delta = await TryDelta(probe, staged, total);
                 if (delta.Item1 != null) return delta.Item1;

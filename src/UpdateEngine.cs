@@ -175,8 +175,8 @@ namespace MivaBex
         {
             string staged; return scanPaths.TryGetValue(relative, out staged) ? staged : Target(relative);
         }
-        void Trace(string m) { host.Trace(m); }
-        void Report(string t, string d, int p, bool c) { host.Report(t, d, p, c); }
+        void Trace(string message) { host.Trace(message); }
+        void Report(string title, string detail, int progress, bool canPlay) { host.Report(title, detail, progress, canPlay); }
 
         // ---------------------------------------------------------------
 
