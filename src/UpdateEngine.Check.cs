@@ -117,7 +117,7 @@ namespace MivaBex
                 return Ready("Fast verified unchanged", Current.Revision, Current, total, "Latest published update unchanged. CHECK FILES performs a full repair scan.", 0);
             }
             Feed feed = await Task.Run(() => ReadVerifiedFeed(feedData));
-            // The feed is stored only after Feed.Parse returns, so bytes that fail to parse are
+            // The feed is stored only after ReadVerifiedFeed returns, so bytes that fail to parse are
             // never cached; a 304 (NotModified) response leaves the stored copy as it was.
             if (downloaded != null && !downloaded.NotModified) StoreFeed("latest", feedData, downloaded);   // keep the bytes that produced this verdict
             Trace("Update manifest checked in " + manifestTime.ElapsedMilliseconds + " ms; files=" + feed.Files.Length);
