@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace MivaBex {
 public sealed partial class UpdateEngine {
 async Task DownloadFile(Entry entry){
-var mirrors=new List<string>{patchOrigin};foreach(var mirror in Mirrors??new string[0])if(!string.IsNullOrWhiteSpace(mirror)&&mirror.StartsWith("https://",StringComparison.OrdinalIgnoreCase))mirrors.Add(mirror.EndsWith("/")?mirror:mirror+"/");string part=PartPath(entry);Exception last=null;
+var mirrors=UpdateEndpoints();string part=PartPath(entry);Exception last=null;
 // Attempts rotate through the origin first and then each https mirror; with three sources and five
 // attempts, the origin serves attempts one and four. A size error deletes the partial file, so the
 // next attempt does not resume corrupt bytes.
